@@ -86,20 +86,18 @@ internal sealed class Il2CppLayouts : ScenePreload.LayoutSource
             int attr = IL2CPP.il2cpp_field_get_flags(f);
             // Static, readonly, const and NonSerialized fields are skipped.
             if ((attr & (FieldStatic | FieldInitOnly | FieldLiteral | FieldNotSerialized)) != 0) continue;
-            // Fields that are not public and have neither attribute are still yielded, with the
-            // flag false.
+            // Fields that are not public and have neither attribute are not serialized by Unity,
+            // so they are left out.
             bool hasAttr = (attr & FieldAccessMask) == FieldPublic
                 || HasAttribute(f, serializeField) || HasAttribute(f, serializeReference);
+            if (!hasAttr) continue;
 
-            yield return new()
-            {
-                TypeFullName = FullName(TypeClass(IL2CPP.il2cpp_field_get_type(f))!)!,
-                NativeOffset = IL2CPP.il2cpp_field_get_offset_(f),
-                Name = IL2CPP.il2cpp_field_get_name_(f),
-                HasSerializeAttribute = hasAttr,
-            };
+            yield return new(IL2CPP.il2cpp_field_get_name_(f), TypeClass(IL2CPP.il2cpp_field_get_type(f))!,
+                HasAttribute(f, serializeReference));
         }
     }
+
+    static bool HasAttribute(nint field, nint attributeClass) => IL2CPP.il2cpp_field_has_attribute(field, attributeClass);
 
     /// <summary>
     /// Walks from the class up through its parents, so derived fields come before inherited ones.

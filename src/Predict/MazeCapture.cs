@@ -97,15 +97,16 @@ internal class MazeCapture
                                         .ToArray() ?? [],
                         };
                     }
-            // The store happens before outcomes are cleared, so any later prediction reads this
-            // case's config.
+            // The store and the pool capture happen before outcomes are cleared, so any later
+            // prediction reads this case's config and pool.
             MazePipeline.Store(c);
+            var pool = ContractPredictor.Capture(RndCustomizationItemsManager.Instance, c.MazeType);
             ContractPredictor.ClearOutcomes(); // start of a fresh case: earlier cases' outcomes are stale
 
             // dev tests
             if (!TellMeCosmetics.Config.ConfigManager.Instance.DebugMazeTests.Value) return;
             // Runs only when the debug maze-tests option is on.
-            ScenePreload.Check(c.MazeType, c);
+            ScenePreload.Check(c.MazeType, c, pool);
             // ObjectiveSet check: predicted pick vs the game's actual pick
             int predicted = MazePipeline.SelectObjectiveSet(c, ContractPredictor.ToInput(contract));
             // The active set is matched by native pointer. The result is -1 when there are no

@@ -16,9 +16,21 @@ namespace TellMeCosmetics.Predict
     internal partial class MazeWaypointsTest
     {
         /// <summary>
-        /// Unexplained constant; nothing in this class reads it.
+        /// Offset, in the loaded GameAssembly module, of the slot holding the game's IL2CPP string
+        /// with the variable name its waypoint generator reads; GlobalVarName reads it.
         /// </summary>
         private const int GlobalVarNameSlot = 61796824;
+
+        /// <summary>
+        /// The variable name, or null where no GameAssembly module is loaded.
+        /// </summary>
+        private static string GlobalVarName()
+        {
+            var module = System.Diagnostics.Process.GetCurrentProcess().Modules.Cast<System.Diagnostics.ProcessModule>()
+                .FirstOrDefault(m => m.ModuleName == "GameAssembly.dll");
+            return module == null ? null : Il2CppInterop.Runtime.IL2CPP.Il2CppStringToManaged(
+                System.Runtime.InteropServices.Marshal.ReadIntPtr(module.BaseAddress + GlobalVarNameSlot));
+        }
 
         /// <summary>
         /// Harmony calls Prepare before patching; false leaves GenerateWaypoints unpatched, so the
