@@ -1,5 +1,7 @@
 using MelonLoader;
 
+[assembly: MelonInfo(typeof(TellMeCosmetics.Mod), ModInfo.Name, ModInfo.Version, ModInfo.Author)]
+
 /// <summary>
 /// These are compile-time constants, so code that reads them gets the values fixed at build time.
 /// </summary>
