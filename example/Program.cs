@@ -23,8 +23,8 @@ MelonEnvironment.GameRootDirectory = Path.GetFullPath(args[0]);
 UnityInformationHandler.GameVersion = Content.GameVersion;
 Installer.Install(MelonEnvironment.GameRootDirectory, MelonEnvironment.GameExecutableName);
 var offers = args.Length > 1 ? args[1..].Select(Offer).ToArray()
-    : [Content.Contract(1187, 6337, MazeType.Hedge, ContractType.Standard),
-       Content.Contract(42, 4242, MazeType.Quarry, ContractType.Long),
+    : [Content.Contract(42, 4242, MazeType.Quarry, ContractType.Long),
+       Content.Contract(1187, 6337, MazeType.Hedge, ContractType.Standard),
        Content.Contract(777, 31337, MazeType.Crypt, ContractType.Hardcore)];
 
 var preloaded = false;
@@ -53,6 +53,8 @@ void Lobby(string title)
     var lobby = Content.Lobby(offers);
     var uis = UnityEngine.Object.FindObjectsOfType<ContractUI>();
     foreach (var ui in uis) ui.UpdateUI();
+    Console.WriteLine(title + ", as refreshed:");
+    foreach (var ui in uis) Console.WriteLine("  " + Describe(ui));
     Frames(() => MelonCoroutines.Count == 0 && uis.All(ui => Card(ui)?.Find("Spinner").gameObject.activeSelf != true), 3000);
     Console.WriteLine(title + ":");
     foreach (var ui in uis) Console.WriteLine("  " + Describe(ui));

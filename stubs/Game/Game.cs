@@ -57,14 +57,9 @@ namespace Il2Cpp
         public int StartPointEulerY, EndPointEulerY;
         public Il2CppSystem.Collections.Generic.List<Vector2Int> CustomUnwalkablePositions = new();
 
-        // The map of the asked size, every tile walkable, start and end left at the corner.
+        // A map of sizeRows by sizeCols, every tile walkable, start and end left at the corner.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public MazeMap DataFromDimensions(int sizeRows, int sizeCols, SubGenerationSettings settings)
-        {
-            this.sizeRows = sizeRows;
-            this.sizeCols = sizeCols;
-            return mazeMap = new MazeMap(sizeRows, sizeCols);
-        }
+        public MazeMap DataFromDimensions(SubGenerationSettings settings) => mazeMap = new MazeMap(sizeRows, sizeCols);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RemoveUnreachableAreas() { }
@@ -144,10 +139,11 @@ namespace Il2Cpp
             landmarkDistanceFromOther = (int)MathF.Sqrt(mazeX * mazeY / ((contract.LandmarkCount + contract.PuzzleCount) * 2.5f));
             dataGenerator = new MazeDataGenerator
             {
+                sizeRows = mazeX, sizeCols = mazeY,
                 minDistanceFromStartToEndPiece = minDistanceFromStartToEndPiece,
                 minDistanceFromEdgeToStartEndPiece = minDistanceFromEdgeToStartEndPiece,
             };
-            mazeMap = dataGenerator.DataFromDimensions(mazeX, mazeY, subGenerationSettings);
+            mazeMap = dataGenerator.DataFromDimensions(subGenerationSettings);
             mazeTypeMap = new Il2CppSystem.Array(mazeX, mazeY);
             transitions = new();
             spawnedStructures = new();
