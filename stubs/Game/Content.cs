@@ -157,7 +157,7 @@ namespace Il2Cpp.Install
             var findKey = Asset<CaseObjectiveWithLandmarkSO>(scene, "FindTheKey");
             var escape = Asset<CaseObjectiveSO>(scene, "Escape");
             var none = System.Array.Empty<Vector2Int>();
-            var gate = Structure(scene, "Gate", 3, 3, SubmazeMask.All, [], [new(1, 1)]);
+            var gate = Structure(scene, "Gate", 3, 3, SubmazeMask.All, [], none);
             var puzzles = new[]
             {
                 Structure(scene, "Lever Puzzle", 2, 2, SubmazeMask.Main, [], none),
