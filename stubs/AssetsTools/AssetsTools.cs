@@ -10,7 +10,7 @@ namespace AssetsTools.NET
 {
     public enum AssetClassID
     {
-        GameObject = 1, Transform = 4, Texture2D = 28, MonoBehaviour = 114, MonoScript = 115,
+        GameObject = 1, Transform = 4, Texture2D = 28, MonoBehaviour = 114,
         BuildSettings = 141, AssetBundle = 142, RectTransform = 224,
     }
 
@@ -206,7 +206,6 @@ namespace AssetsTools.NET
 
         public bool AsBool => Value switch { bool b => b, float f => f != 0, double d => d != 0, null or string => false, _ => AsLong != 0 };
         public int AsInt => (int)AsLong;
-        public uint AsUInt => (uint)AsLong;
         public long AsLong => Value switch
         {
             null or string => 0, bool b => b ? 1 : 0, float f => (long)f, double d => (long)d, ulong u => (long)u, _ => Convert.ToInt64(Value),

@@ -55,7 +55,6 @@ namespace Il2CppSystem
 
         public Array(int rows, int cols)
         {
-            Rows = rows; Cols = cols;
             memory = Marshal.AllocHGlobal(32 + rows * cols * 4);
             for (int i = 0; i < 32 + rows * cols * 4; i++) Marshal.WriteByte(memory, i, 0);
             Marshal.WriteInt64(memory, 24, (long)rows * cols);
@@ -63,14 +62,7 @@ namespace Il2CppSystem
 
         ~Array() => Marshal.FreeHGlobal(memory);
 
-        public int Rows { get; }
-        public int Cols { get; }
         public override nint Pointer => memory;
-        public int this[int x, int y]
-        {
-            get => Marshal.ReadInt32(memory, 32 + (x * Cols + y) * 4);
-            set => Marshal.WriteInt32(memory, 32 + (x * Cols + y) * 4, value);
-        }
     }
 }
 
@@ -86,21 +78,11 @@ namespace Il2CppSystem.Collections.Generic
         public List(IEnumerable<T> items) { foreach (var i in items) Add(i); }
 
         public int Count => _size;
-        public T this[int index] { get => index < _size ? _items[index] : throw new ArgumentOutOfRangeException(nameof(index)); set => _items[index] = value; }
 
         public void Add(T item)
         {
             if (_size == _items.Length) System.Array.Resize(ref _items, Math.Max(4, _size * 2));
             _items[_size++] = item;
-        }
-
-        public bool Remove(T item)
-        {
-            int i = System.Array.IndexOf(_items, item, 0, _size);
-            if (i < 0) return false;
-            System.Array.Copy(_items, i + 1, _items, i, --_size - i);
-            _items[_size] = default;
-            return true;
         }
 
         public void Clear() { System.Array.Clear(_items); _size = 0; }
@@ -115,10 +97,6 @@ namespace Il2CppSystem.Collections.Generic
         private readonly System.Collections.Generic.Dictionary<TKey, TValue> items = new();
 
         public int Count => items.Count;
-        public TValue this[TKey key] { get => items[key]; set => items[key] = value; }
-        public bool Remove(TKey key) => items.Remove(key);
-        public void Clear() => items.Clear();
-        public bool ContainsKey(TKey key) => items.ContainsKey(key);
         public IEnumerator<System.Collections.Generic.KeyValuePair<TKey, TValue>> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -25,8 +25,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         protected Il2CppArrayBase(T[] items) => this.items = items;
 
         public int Length => items.Length;
-        public int Count => items.Length;
-        public T this[int index] { get => items[index]; set => items[index] = value; }
+        public T this[int index] => items[index];
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
@@ -40,7 +39,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
     public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged
     {
-        public Il2CppStructArray(long size) : base(new T[size]) { }
         public Il2CppStructArray(T[] items) : base(items) { }
         public static implicit operator Il2CppStructArray<T>(T[] items) => items == null ? null : new(items);
     }

@@ -24,7 +24,6 @@ namespace MelonLoader
     public abstract class MelonMod
     {
         public MelonInfoAttribute Info { get; internal set; }
-        public MelonLogger.Instance LoggerInstance { get; internal set; }
         public HarmonyLib.Harmony HarmonyInstance { get; internal set; }
 
         public virtual void OnInitializeMelon() { }
@@ -39,7 +38,6 @@ namespace MelonLoader
                 ?? throw new InvalidOperationException(assembly.GetName().Name + " has no MelonInfo");
             var mod = (MelonMod)Activator.CreateInstance(info.SystemType);
             mod.Info = info;
-            mod.LoggerInstance = new MelonLogger.Instance(info.Name);
             mod.HarmonyInstance = new HarmonyLib.Harmony(assembly.FullName);
             MelonLogger.Name = info.Name;
             return mod;
@@ -61,14 +59,6 @@ namespace MelonLoader
         {
             lock (gate) Console.WriteLine($"[{DateTime.Now:HH:mm:ss.fff}] [{name}] {text}");
             Logged?.Invoke(text);
-        }
-
-        public sealed class Instance
-        {
-            private readonly string name;
-            public Instance(string name) => this.name = name;
-            public void Msg(string text) => Write(name, text);
-            public void Warning(string text) => Write(name, "[WARNING] " + text);
         }
     }
 
@@ -126,7 +116,7 @@ namespace MelonLoader
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value,
             string display_name = null, string description = null)
         {
-            var entry = new MelonPreferences_Entry<T>(identifier, default_value, description);
+            var entry = new MelonPreferences_Entry<T>(default_value);
             if (loaded != null && loaded.TryGetValue(identifier, out var v))
             {
                 try { entry.Value = TomletMain.To<T>(v); }
@@ -156,14 +146,8 @@ namespace MelonLoader
 
     public sealed class MelonPreferences_Entry<T>
     {
-        internal MelonPreferences_Entry(string identifier, T defaultValue, string description)
-        {
-            Identifier = identifier; DefaultValue = defaultValue; Value = defaultValue; Description = description;
-        }
+        internal MelonPreferences_Entry(T defaultValue) => Value = defaultValue;
 
-        public string Identifier { get; }
-        public string Description { get; }
-        public T DefaultValue { get; }
         public T Value { get; set; }
     }
 }
@@ -174,7 +158,7 @@ namespace MelonLoader.Utils
     {
         // The launcher sets the game folder it is given; UserData/ and <game>_Data/ lie under it.
         public static string GameRootDirectory { get; set; } = Directory.GetCurrentDirectory();
-        public static string GameExecutableName { get; set; } = "Game";
+        public static string GameExecutableName { get; } = "Game";
         public static string UserDataDirectory => Path.Combine(GameRootDirectory, "UserData");
         public static string UnityGameDataDirectory => Path.Combine(GameRootDirectory, GameExecutableName + "_Data");
     }

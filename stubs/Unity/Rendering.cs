@@ -10,11 +10,11 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { Alpha8 = 1 }
 
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Bilinear = 1 }
 
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureWrapMode { Clamp = 1 }
 
     public class Texture : Object
     {
@@ -44,7 +44,6 @@ namespace UnityEngine
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         public void LoadRawTextureData(byte[] data) => raw = data;
-        public byte[] GetRawTextureData() => raw;
     }
 
     public class RenderTexture : Texture
@@ -90,7 +89,6 @@ namespace UnityEngine
 
         public Material(Shader shader) => shaderUsed = shader;
 
-        public Shader shader => shaderUsed;
         public Texture mainTexture { get => main; set => main = value; }
         public Color color { get => tint; set => tint = value; }
         public void SetFloat(string name, float value) => properties[name] = value;

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Il2CppTMPro
 {
     [Flags]
-    public enum FontStyles { Normal = 0, Bold = 1 }
+    public enum FontStyles { Bold = 1 }
 
     public enum TextAlignmentOptions { Center }
 

@@ -1,7 +1,7 @@
 // Stand-in for Unity's UI (Canvas, CanvasGroup, UnityEngine.UI.Image): plain components, drawing does nothing.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { WorldSpace = 2 }
 
     public class Canvas : Behaviour, INeedsRectTransform
     {
