@@ -52,6 +52,22 @@ public class LobbyTests
         lobby.Unload();
     }
 
+    // The frontmost stamp is moved clear of a shown card and put back when the card hides.
+    [Fact]
+    public void StampMovedClearOfTheCardAndPutBack()
+    {
+        var lobby = Content.Lobby([Content.Contract(1, 2, MazeType.Hedge, ContractType.Standard)]);
+        var ui = Object.FindObjectsOfType<ContractUI>()[0];
+        var stamp = ui.stamps[0].transform;
+        var home = stamp.position;
+        TellMeCosmetics.UI.ContractItemUI.Show(ui, new() { AltIcon = "101" });
+        Assert.True((stamp.position - home).magnitude > 0.01f);
+        TellMeCosmetics.UI.ContractItemUI.Show(ui, new());
+        Assert.False(Card(ui).gameObject.activeSelf);
+        Assert.True((stamp.position - home).magnitude < 1e-4f);
+        lobby.Unload();
+    }
+
     private static int? PredictFor(int mazeType, Pool pool, ContractType type, int seed, params ushort[] excluded)
     {
         StoreIfMissing(mazeType, pool);
