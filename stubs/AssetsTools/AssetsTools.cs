@@ -331,18 +331,11 @@ namespace AssetsTools.NET.Extra
         private readonly List<AssetsFileInstance> files = new();
         private readonly List<BundleFileInstance> bundles = new();
 
-        /// With loadDeps, the externals found next to the file are loaded too.
+        /// Dependencies are not loaded (the callers pass loadDeps false and open externals themselves).
         public AssetsFileInstance LoadAssetsFile(string path, bool loadDeps)
         {
             path = Path.GetFullPath(path);
-            var inst = files.Find(f => f.path == path) ?? Open(Path.GetFileName(path), path, File.OpenRead(path));
-            if (loadDeps)
-                foreach (var e in inst.file.Metadata.Externals)
-                {
-                    var dep = Path.Combine(Path.GetDirectoryName(path), Path.GetFileName(e.PathName));
-                    if (File.Exists(dep) && !files.Exists(f => f.path == dep)) LoadAssetsFile(dep, true);
-                }
-            return inst;
+            return files.Find(f => f.path == path) ?? Open(Path.GetFileName(path), path, File.OpenRead(path));
         }
 
         /// Entries stay in the file until loaded; their blocks are decompressed then, whatever unpackIfPacked says.
@@ -358,20 +351,11 @@ namespace AssetsTools.NET.Extra
             catch { stream.Dispose(); throw; }
         }
 
-        /// With loadDeps, the externals that are entries of the same bundle are loaded too.
         public AssetsFileInstance LoadAssetsFileFromBundle(BundleFileInstance bundle, int index, bool loadDeps)
         {
-            var infos = bundle.file.BlockAndDirInfo.DirectoryInfos;
-            var entry = infos[index];
+            var entry = bundle.file.BlockAndDirInfo.DirectoryInfos[index];
             var path = bundle.path + "/" + entry.Name;
-            var inst = files.Find(f => f.path == path) ?? Open(entry.Name, path, new MemoryStream(bundle.file.ReadEntry(entry), false));
-            if (loadDeps)
-                foreach (var e in inst.file.Metadata.Externals)
-                {
-                    var dep = infos.FindIndex(d => d.Name == Path.GetFileName(e.PathName));
-                    if (dep >= 0 && !files.Exists(f => f.path == bundle.path + "/" + infos[dep].Name)) LoadAssetsFileFromBundle(bundle, dep, true);
-                }
-            return inst;
+            return files.Find(f => f.path == path) ?? Open(entry.Name, path, new MemoryStream(bundle.file.ReadEntry(entry), false));
         }
 
         private AssetsFileInstance Open(string name, string path, Stream stream)
