@@ -252,9 +252,7 @@ namespace Il2Cpp.Install
                         case float f: w.Float(f); return;
                         case string s: w.String(s); return;
                         case bool b: w.Bool(b); if (isField) w.Align(); return;
-                        case ushort u: w.Short((short)u); if (isField) w.Align(); return;
                         case Vector2Int p: w.Int(p.x).Int(p.y); return;
-                        case Vector3 p: w.Float(p.x).Float(p.y).Float(p.z); return;
                     }
                     if (t == typeof(string)) { w.String(""); return; }
                     if (t.IsDefined(typeof(SerializableAttribute), false) && !t.IsPrimitive)
