@@ -214,7 +214,7 @@ public static class MazeChecks
         {
             for (var dy = -1; dy <= 1; dy++)
             {
-                if (Math.Abs(dx) == 1 && Math.Abs(dy) == 1)
+                if (Math.Abs(dx) == Math.Abs(dy))
                 {
                     continue;
                 }
