@@ -35,6 +35,6 @@ public sealed class UnityRandom
         }
     }
 
-    // Low 23 bits scaled by 2^-23.
-    public float Value => (NextUInt() & 0x7FFFFF) * (1.0f / (1 << 23));
+    // Low 23 bits divided by 2^23 - 1, so 0 and 1 are both included.
+    public float Value => (NextUInt() & 0x7FFFFF) / (float)((1 << 23) - 1);
 }

@@ -231,7 +231,7 @@ namespace UnityEngine
 
         public static void InitState(int seed) => current = Seeded(seed);
 
-        public static float value => (current.Next() & 0x7FFFFF) / 8388608f;
+        public static float value => (current.Next() & 0x7FFFFF) / 8388607f;
 
         private static State Seeded(int seed)
         {
