@@ -21,7 +21,8 @@ public class PreloadTests
     }
 
     // The flat and the bundled map type read from the files give what the same content's live scene
-    // gives the capture.
+    // gives the capture. Pickup prefabs and the waypoint object are turned, so each holds a
+    // rotated Transform beside its script.
     [Fact]
     public void ReadsSettingsAndPoolOfFlatAndBundledScenes()
     {

@@ -355,9 +355,10 @@ public static class ScenePreload
             return r;
         }
 
-        /// Assembly, namespace and class name of a MonoBehaviour's script.
+        /// Assembly, namespace and class name of a MonoBehaviour's script; nulls for any other object.
         public (string assembly, string ns, string cls) Script(AssetsFileInstance f, AssetFileInfo mb)
         {
+            if (mb.TypeId != (int)AssetClassID.MonoBehaviour) return default;
             if (scripts.TryGetValue((f.name, mb.PathId), out var s)) return s;
             // Only the common header is read here, so the script of any MonoBehaviour can be found
             // without knowing its layout.

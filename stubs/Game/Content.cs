@@ -146,6 +146,7 @@ namespace Il2Cpp.Install
         {
             var go = Prefab(scene, e.Id < 0 ? "Decoration" : "Pickup " + e.Id);
             if (e.Id >= 0) go.AddComponent<CustomizationPickup>().ItemID = e.Id;
+            go.transform.rotation = Quaternion.Euler(0f, -90f, 0f);
             return new WeightedPrefab { Value = go, weight = e.W };
         }).ToArray();
 
@@ -207,6 +208,7 @@ namespace Il2Cpp.Install
 
             var waypoints = new GameObject("AI Waypoints");
             waypoints.transform.SetParent(generatorObject.transform, false);
+            waypoints.transform.rotation = Quaternion.Euler(0f, -90f, 0f);
             var wg = waypoints.AddComponent<AIWaypointsGenerator>();
             wg.waypointDistanceCheckRange = 2;
             wg.wapointPlacementMinDistanceFromSafezone = 3;
