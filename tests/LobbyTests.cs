@@ -52,13 +52,23 @@ public class LobbyTests
         lobby.Unload();
     }
 
-    // The frontmost stamp is moved clear of a shown card and put back when the card hides.
-    [Fact]
-    public void StampMovedClearOfTheCardAndPutBack()
+    // The frontmost stamp is moved clear of a shown card and put back when the card hides, also
+    // when its renderer sits on a child of the stamp object.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void StampMovedClearOfTheCardAndPutBack(bool rendererOnChild)
     {
         var lobby = Content.Lobby([Content.Contract(1, 2, MazeType.Hedge, ContractType.Standard)]);
         var ui = Object.FindObjectsOfType<ContractUI>()[0];
         var stamp = ui.stamps[0].transform;
+        if (rendererOnChild)
+        {
+            var holder = new GameObject("Stamp Holder").transform;
+            holder.SetParent(ui.transform, false);
+            stamp.SetParent(holder, true);
+            ui.stamps = new[] { holder.gameObject };
+        }
         var home = stamp.position;
         TellMeCosmetics.UI.ContractItemUI.Show(ui, new() { AltIcon = "101" });
         Assert.True((stamp.position - home).magnitude > 0.01f);

@@ -60,11 +60,12 @@ public static class ContractItemUI
         if (!shown)
         {
             alt.text = "";
-            // Stamps are returned to their home positions so that hiding the card undoes the move
-            // made by Place.
-            foreach (var seal in ui.stamps ?? new Il2CppReferenceArray<GameObject>(0))
-                if (seal != null)
-                    seal.transform.position = SealHome(seal.transform).position;
+            // Stamp renderers, which may sit on a stamp's children, are returned to their home
+            // positions so that hiding the card undoes the move made by Place.
+            foreach (var stamp in ui.stamps ?? new Il2CppReferenceArray<GameObject>(0))
+                if (stamp != null)
+                    foreach (var seal in stamp.GetComponentsInChildren<Renderer>(true))
+                        seal.transform.position = SealHome(seal.transform).position;
             UpdateNote(ui);
             return;
         }
