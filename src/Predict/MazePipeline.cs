@@ -74,7 +74,8 @@ public static class MazePipeline
         };
 
         int setIndex = SelectObjectiveSet(cfg, c);
-        var objectives = setIndex >= 0 ? new HashSet<string>(cfg.Sets[setIndex].Objectives) : new HashSet<string>();
+        // The fallback index may point at a null set entry, which has no objectives.
+        var objectives = setIndex >= 0 ? new HashSet<string>(cfg.Sets[setIndex]?.Objectives ?? []) : new HashSet<string>();
         // Recomputed on every run, so flags left by an earlier run's objective set do not carry
         // over. A structure with no objectives always counts as supported.
         foreach (var s in AllStructures(cfg))
@@ -92,7 +93,7 @@ public static class MazePipeline
         var extra = new List<MazeStructures.Structure>();
         int extraMin = 0;
         if (setIndex >= 0)
-            foreach (var o in cfg.Sets[setIndex].Objectives)
+            foreach (var o in cfg.Sets[setIndex]?.Objectives ?? [])
                 if (cfg.LandmarkObjectives.TryGetValue(o, out var lo))
                 {
                     extra.AddRange(lo.Landmarks);
