@@ -14,7 +14,7 @@ public static class MazeSim
     /// Maze type codes as compared against the integer cast of the contract's maze type; type 3
     /// takes the Kruskal path and type 13 also accepts walls for start and end placement.
     /// </summary>
-    private const int MazeD = 3, MazeN = 13;
+    private const int KruskalMaze = 3, WallsAllowedMaze = 13;
 
     private const int Walkable = 0;
     private const int Wall = 1;
@@ -80,7 +80,7 @@ public static class MazeSim
 
         // Type 3 seeds a separate NetRandom with the same seed and draws nothing from ur for the
         // layout, so ur begins fresh for the piece configs.
-        if (inp.MazeType == MazeD)
+        if (inp.MazeType == KruskalMaze)
         {
             r.Map = Kruskal(
                 new NetRandom(inp.Seed)
@@ -99,16 +99,13 @@ public static class MazeSim
         var sp = PieceCfg(inp, true, ur);
 
         r.StartEuler = 0;
-        (int, int) dIgnored = (0, 0);
 
         EdgePoint(
             r.Map
             , inp, sp, ref r.StartEuler
-            , out r.Start, ref dIgnored
+            , out r.Start, ref r.StartDir
             , false, default, 5
         );
-
-        r.StartDir = dIgnored;
 
         for (var i = 0; i < 20; i++)
         {
@@ -134,9 +131,6 @@ public static class MazeSim
         return r;
     }
 
-    /// <summary>
-    /// METHOD 1
-    /// </summary>
     private static void GenerateMaze(int[,] m, float t, UnityRandom ur)
     {
         int sx = m.GetLength(0) - 1, sy = m.GetLength(1) - 1;
@@ -147,7 +141,7 @@ public static class MazeSim
             {
                 if (x == 0 || y == 0 || x == sx || y == sy)
                 {
-                    m[x, y] = 1;
+                    m[x, y] = Wall;
 
                     continue;
                 }
@@ -160,7 +154,7 @@ public static class MazeSim
                     continue;
                 }
 
-                m[x, y] = 1;
+                m[x, y] = Wall;
 
                 // Draw count matters: the first draw decides horizontal or vertical, a second
                 // decides the sign when horizontal. A vertical choice takes one more draw, so
@@ -177,14 +171,11 @@ public static class MazeSim
                                  ? 1
                                  : -1;
 
-                m[x + dx, y + dy] = 1;
+                m[x + dx, y + dy] = Wall;
             }
         }
     }
 
-    //
-    // METHOD 2
-    //
     private static void InsertSubGenerations(int[,] m, Input inp)
     {
         Sub? ss = inp.Sub;
@@ -217,7 +208,7 @@ public static class MazeSim
             ss.RadiusMin = ss.RadiusMax;
         }
 
-        // Generating sequence of the sub-generation (#2)
+        // Generating sequence of the sub-generation
         var rnd = new NetRandom(inp.SecondSeed + 1693);
 
         // Written as a negated <= so the result matches the original comparison for every chance
@@ -242,7 +233,7 @@ public static class MazeSim
 
         // Covers 2*rad rows and columns. fy is the row and fx the column, and both are written
         // into m with row first, while the sub maze is read as [column+offset, row+1].
-        for (var i = 0; i + -rad < rad; i++)
+        for (var i = 0; i < rad * 2; i++)
         for (var j = -rad; j < rad; j++)
         {
             int fy = cy - rad + i,
@@ -268,9 +259,6 @@ public static class MazeSim
         }
     }
 
-    //
-    // METHOD 3
-    //
     private static int[,] Kruskal(NetRandom rnd, int w, int h)
     {
         // The grid is indexed [y,x] here, which differs from the [x,y] callers use; only the
@@ -288,7 +276,7 @@ public static class MazeSim
                 return;
             }
 
-            maze[wy, wx] = 0;
+            maze[wy, wx] = Walkable;
             var arr = j.Cells;
 
             // Copies the list before iterating because a.Cells may be the same list being
@@ -300,12 +288,12 @@ public static class MazeSim
         }
 
         var walls = new List<(int, int)>(w * h / 2);
-        var sc = 0;
+        var setCount = 0;
 
         for (var y = 0; y < h; y++)
         for (var x = 0; x < w; x++)
         {
-            maze[y, x] = 1;
+            maze[y, x] = Wall;
             
             // Non-zero only when both x and y are odd; every other tile stays a wall.
             if ((x & y & 1) == 0)
@@ -313,8 +301,8 @@ public static class MazeSim
                 continue;
             }
 
-            maze[y, x] = 0;
-            cells[y, x] = new Cell(sc += 1);
+            maze[y, x] = Walkable;
+            cells[y, x] = new Cell(setCount += 1);
 
             if (x + 1 < w)
             {
@@ -343,7 +331,7 @@ public static class MazeSim
     }
 
     /// <summary>
-    /// METHOD 4 - Structure config generation logic
+    /// Structure config generation logic
     /// </summary>
     private static PieceConfig PieceCfg(Input inp, bool isStart, UnityRandom ur)
     {
@@ -351,7 +339,7 @@ public static class MazeSim
 
         // Type 3 draws nothing from ur here, so the sequence of ur values differs between maze
         // types.
-        if (inp.MazeType == MazeD)
+        if (inp.MazeType == KruskalMaze)
         {
             cfg.MoveOnX = inp.Rows < inp.Cols;
             cfg.StartFromZero = isStart;
@@ -360,7 +348,7 @@ public static class MazeSim
             return cfg;
         }
 
-        if (inp.MazeType == MazeN)
+        if (inp.MazeType == WallsAllowedMaze)
         {
             cfg.Allowed.Add(Wall);
         }
@@ -371,8 +359,8 @@ public static class MazeSim
         cfg.StartFromZero = ur.Value > 0.5f;
 
         var size = cfg.MoveOnX ? inp.Cols : inp.Rows;
-        var v3 = ur.Value;
-        cfg.StartPos = v3 < 0.33f ? 0 : v3 < 0.66f ? size / 2 : size;
+        var band = ur.Value;
+        cfg.StartPos = band < 0.33f ? 0 : band < 0.66f ? size / 2 : size;
 
         return cfg;
     }
@@ -412,21 +400,21 @@ public static class MazeSim
 
                 if (!cfg.MoveOnX)
                 {
-                    pos[0] = Clampv(nlo, inp.Cols, edge);
-                    pos[1] = Clampv(nhi, inp.Cols, edge);
+                    pos[0] = ClampToEdge(nlo, inp.Cols, edge);
+                    pos[1] = ClampToEdge(nhi, inp.Cols, edge);
                     orig[0] = orig[1] = fixedPos;
                 }
                 else
                 {
-                    orig[0] = Clampv(nlo, inp.Rows, edge);
-                    orig[1] = Clampv(nhi, inp.Rows, edge);
+                    orig[0] = ClampToEdge(nlo, inp.Rows, edge);
+                    orig[1] = ClampToEdge(nhi, inp.Rows, edge);
                     pos[0] = pos[1] = fixedPos;
                 }
 
-                for (var dup = 0; dup < 2; dup++)
+                for (var side = 0; side < 2; side++)
                 {
-                    var x = orig[dup];
-                    var y = pos[dup];
+                    var x = orig[side];
+                    var y = pos[side];
 
                     if (!EdgeOk(x, y, m, inp, cfg, hasExcl, excl, minDist))
                     {
@@ -452,7 +440,7 @@ public static class MazeSim
                     // The shifted tile must be in bounds and have no allowed-value tiles in the
                     // 11-tile strip just beyond it.
                     if (!InBounds(x, y, inp)
-                        || !InfCheckDoesNotUnlockStart(dir, x, y, m, cfg, inp))
+                        || !DoesNotUnlockStart(dir, x, y, m, cfg, inp))
                     {
                         continue;
                     }
@@ -472,7 +460,7 @@ public static class MazeSim
 
     // ---- tiny helpers ---------
 
-    private static int Clampv(int a, int size, int edge)
+    private static int ClampToEdge(int a, int size, int edge)
         => a >= edge ? Math.Min(a, size - edge) : edge;
 
     /// <summary>
@@ -487,7 +475,7 @@ public static class MazeSim
             ? Walkable
             : m[x, y];
 
-    private static bool NotWalkable(PieceConfig c, int v)
+    private static bool IsAllowed(PieceConfig c, int v)
         => c.Allowed.Contains(v);
 
     private static bool EdgeOk(
@@ -495,7 +483,7 @@ public static class MazeSim
         bool hasExcl, (int, int) excl, int minDist
     )
     {
-        if (!InBounds(x, y, inp) || !NotWalkable(cfg, MapAt(m, x, y)))
+        if (!InBounds(x, y, inp) || !IsAllowed(cfg, MapAt(m, x, y)))
         {
             return false;
         }
@@ -507,7 +495,7 @@ public static class MazeSim
             || minDist < Math.Abs(excl.Item2 - y);
     }
 
-    private static bool InfCheckDoesNotUnlockStart(
+    private static bool DoesNotUnlockStart(
         (int, int) d, int px, int py,
         int[,] m, PieceConfig cfg, Input inp
     )
@@ -518,7 +506,7 @@ public static class MazeSim
             var x = px + d.Item1 + (d.Item2 * i);
             var y = py + d.Item2 + (d.Item1 * i);
 
-            if (InBounds(x, y, inp) && NotWalkable(cfg, MapAt(m, x, y)))
+            if (InBounds(x, y, inp) && IsAllowed(cfg, MapAt(m, x, y)))
             {
                 return false;
             }
