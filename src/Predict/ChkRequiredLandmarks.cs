@@ -1,7 +1,6 @@
 using System.Linq;
 using HarmonyLib;
 using Il2Cpp;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using TellMeCosmetics.Config;
 
 namespace TellMeCosmetics.Predict;
@@ -20,9 +19,8 @@ internal class ChkRequiredLandmarks
         // Settles any exit-reachability check still pending before this report is written.
         ChkExitReachable.Resolve(true);
         var world = MazeChecksTest.ReadWorld(__instance);
-        Il2CppReferenceArray<MazeStructure> required = __instance.requiredLandmarks;
         // Null entries stay null so the required array keeps the game's length and indices.
-        var requiredSim = required?.Select(m => m != null ? MazeChecksTest.ToChecks(m) : null).ToArray();
+        var requiredSim = __instance.requiredLandmarks?.Select(m => m != null ? MazeChecksTest.ToChecks(m) : null).ToArray();
         bool sim = MazeChecks.RequiredLandmarksExist(world, requiredSim, __instance.minRequiredLandmarksSpawned);
         MazeChecksTest.Report("RequiredLandmarks", __instance, world, sim == __result,
             $"result={__result} sim={sim}", true);

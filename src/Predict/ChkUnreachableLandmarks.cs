@@ -36,8 +36,8 @@ internal class ChkUnreachableLandmarks
         var landmarkSim = __state.Spawned.Select(p => (p.X, p.Y)).ToList();
         int puzzlesGame = __instance.spawnedPuzzles?.Count ?? 0;
 
-        bool positions = landmarkGame.SequenceEqual(landmarkSim);
-        bool match = sim == __result && positions && puzzlesGame == __state.Puzzles.Count;
+        bool positionsMatch = landmarkGame.SequenceEqual(landmarkSim);
+        bool match = sim == __result && positionsMatch && puzzlesGame == __state.Puzzles.Count;
         MazeChecksTest.Report("UnreachableLandmarks", __instance, __state, match,
             $"removed={__result} sim={sim} kept game={landmarkGame.Count} sim={landmarkSim.Count} puzzles game={puzzlesGame} sim={__state.Puzzles.Count}", true);
     }

@@ -273,7 +273,7 @@ public static class MazeChecks
         to = ProcessPosition(s, to);
 
         var g = new Dictionary<(int, int), int>();
-        // An unvisited node counts as infinitely far. The +1 on line 292 is only ever applied to a
+        // An unvisited node counts as infinitely far. The +1 in the step cost below is only ever applied to a
         // visited current node, so it cannot overflow.
         int GDist((int, int) q) => g.TryGetValue(q, out var v) ? v : int.MaxValue;
         var f = new Dictionary<(int, int), int>();
@@ -606,7 +606,7 @@ public static class MazeChecks
         var run = 0;
         // Seven consecutive walls leave only one open side around the tile, while six still allow
         // one more gap.
-        var need = (requireFull ? 1 : 0) + 6;
+        var need = requireFull ? 7 : 6;
         // Walking 16 steps goes round the ring twice, so a run of walls that wraps past neighbour
         // 7 back to 0 is still counted in full.
         for (var k = 0; k < 16; k++)
@@ -678,15 +678,15 @@ public static class MazeChecks
         var xOff = (s.MazeX - z.GridSpacing) % cell / 2 + z.GridSpacing;
         var yOff = (s.MazeY - z.GridSpacing) % cell / 2 + z.GridSpacing;
 
-        var budget = s.MazeX * s.MazeY;
+        var area = s.MazeX * s.MazeY;
         if (z.ReduceMapSize >= 0)
         {
-            budget = (int)(budget / ((z.ReduceMapSize + 1) * 0.5f));
+            area = (int)(area / ((z.ReduceMapSize + 1) * 0.5f));
         }
 
         // The try budget goes down as the map area grows. For example, 1600 tiles gives
         // 1600/(14*14) = 8, raised to MinTried if that is larger.
-        var budgetTries = Math.Max(z.MinTried, budget / (int)((budget / 800 + 12f) * (budget / 800 + 12f)));
+        var budgetTries = Math.Max(z.MinTried, area / (int)((area / 800 + 12f) * (area / 800 + 12f)));
 
         var cells = new List<(int, int)>();
         for (var cy = 0; cy < rows; cy++)
@@ -700,7 +700,7 @@ public static class MazeChecks
         // The seed is derived from SecondSeed, and the order of draws from rnd below must match
         // the game's order for the placement to be reproduced.
         var rnd = new NetRandom(s.SecondSeed + 0xAD);
-        var near = new List<(int, int)>();
+        var candidates = new List<(int, int)>();
         var placed = 0;
         while (budgetTries > 0)
         {
@@ -713,7 +713,7 @@ public static class MazeChecks
             var (cx, cy) = cells[ci];
             cells.RemoveAt(ci);
 
-            near.Clear();
+            candidates.Clear();
             var x0 = cell * cx + xOff;
             var y0 = cell * cy + yOff;
             for (var y = y0; y < y0 + z.GridSize; y++)
@@ -738,22 +738,22 @@ public static class MazeChecks
                     if (IsTileInRange(s, x, y, z.DistStart, StartTile)
                         || IsTileInRange(s, x, y, z.DistStart, EndTile)
                         || IsTileInRange(s, x, y, z.DistLandmark, Landmark)
-                        || TooClose((x, y), near, z.DistOthers)
+                        || TooClose((x, y), candidates, z.DistOthers)
                         || (s.Transitions != null && TooClose((x, y), s.Transitions.Keys, z.DistOthers)))
                     {
                         continue;
                     }
 
                     // Candidates inside one cell must also keep DistOthers apart from each other,
-                    // which is why they are checked against near.
-                    near.Add((x, y));
+                    // which is why they are checked against candidates.
+                    candidates.Add((x, y));
                 }
             }
 
-            while (near.Count > 0)
+            while (candidates.Count > 0)
             {
-                var i = rnd.Next(0, near.Count);
-                var p = near[i];
+                var i = rnd.Next(0, candidates.Count);
+                var p = candidates[i];
                 var dir = SafezoneDir(s, p);
                 // A candidate that fails is dropped and another is drawn at random. The first one
                 // that passes places a safe zone and ends this cell.
@@ -761,7 +761,7 @@ public static class MazeChecks
                     && !IsTileInRange(s, p.Item1, p.Item2, 3, Safezone)
                     && MazeSubmazes.CanReachStartOrEnd(s, p))
                 {
-                    if (z.MoveForward == false)
+                    if (!z.MoveForward)
                     {
                         SetTile(s, p.Item1, p.Item2, Safezone);
                     }
@@ -781,7 +781,7 @@ public static class MazeChecks
                     break;
                 }
 
-                near.RemoveAt(i);
+                candidates.RemoveAt(i);
             }
         }
 

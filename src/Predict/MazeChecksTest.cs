@@ -103,9 +103,9 @@ namespace TellMeCosmetics.Predict
             MazeChecks.RemoveInvalidTransitions(__state);
             // A value of -1 marks a null dictionary, so null on both sides still counts as a
             // match.
-            var g = __instance.transitions?.Count ?? -1;
-            var n = __state.S.Transitions?.Count ?? -1;
-            MazeChecksTest.Report("InvalidTransitions", __instance, __state, g == n, $"trans game={g} sim={n}");
+            var gameCount = __instance.transitions?.Count ?? -1;
+            var simCount = __state.S.Transitions?.Count ?? -1;
+            MazeChecksTest.Report("InvalidTransitions", __instance, __state, gameCount == simCount, $"trans game={gameCount} sim={simCount}");
         }
     }
 
@@ -140,10 +140,10 @@ namespace TellMeCosmetics.Predict
             var w = pending;
             // Cleared before the check, so each snapshot is reported at most once.
             pending = null;
-            var ok = MazeChecks.EnsureExitIsReachable(w, MazeGenerator.instance.mazeTypeMap != null);
+            var sim = MazeChecks.EnsureExitIsReachable(w, MazeGenerator.instance.mazeTypeMap != null);
             // The maps are compared only when the game says the exit is reachable. Otherwise the
             // carved maps are not expected to match.
-            MazeChecksTest.Report("ExitReachable", MazeGenerator.instance, w, ok == gameResult, $"result={gameResult} sim={ok}", gameResult);
+            MazeChecksTest.Report("ExitReachable", MazeGenerator.instance, w, sim == gameResult, $"result={gameResult} sim={sim}", gameResult);
         }
     }
 
