@@ -22,18 +22,18 @@ public static class MazePipeline
         // The set choice depends only on the second seed. The first draw seeds a separate
         // generator that orders the candidates.
         var rng = new NetRandom(c.SecondSeed + 5417);
-        var queue = new NetRandom(rng.Next(100000000, 999999999));
+        var orderRng = new NetRandom(rng.Next(100000000, 999999999));
         var order = Enumerable.Range(0, cfg.Sets.Length).ToList();
         while (order.Count > 0)
         {
-            var i = queue.Next(order.Count);
+            var i = orderRng.Next(order.Count);
             var s = cfg.Sets[order[i]];
             if (s != null && s.MinMapSize <= c.MapSize) return order[i];
             order.RemoveAt(i);
         }
         // No set fits the map size. The fallback ignores MinMapSize and uses a generator already
         // advanced by the draws above.
-        return queue.Next(cfg.Sets.Length);
+        return orderRng.Next(cfg.Sets.Length);
     }
 
     /// <summary>
@@ -230,11 +230,11 @@ public static class MazePipeline
     {
         // Start and End are the doors
         if ((uint)s.Start.Item1 < (uint)s.Map.GetLength(0) && (uint)s.Start.Item2 < (uint)s.Map.GetLength(1))
-            s.Map[s.Start.Item1, s.Start.Item2] = 100;
+            s.Map[s.Start.Item1, s.Start.Item2] = MazeSubmazes.StartTile;
         // The unsigned cast folds the negative check into the upper-bound check. A door outside
         // the map is simply not stamped.
         if ((uint)s.End.Item1 < (uint)s.Map.GetLength(0) && (uint)s.End.Item2 < (uint)s.Map.GetLength(1))
-            s.Map[s.End.Item1, s.End.Item2] = 101;
+            s.Map[s.End.Item1, s.End.Item2] = MazeSubmazes.EndTile;
 
         // Keyed from the seed carried into this attempt.
         var setupRng = new NetRandom(s.SecondSeed);
@@ -259,11 +259,11 @@ public static class MazePipeline
         if (cfg.RequireAtLeastOneLandmark && landmarkCount > 0 && nonPuzzleLandmarks == 0)
             return false;
 
-        bool hadSubsThisMaze = s.Types != null;
+        bool useTypes = s.Types != null;
         MazeChecks.RemoveInvalidTransitions(world);
         MazeChecks.FillCustomUnwalkable(world);
 
-        if (!MazeChecks.EnsureExitIsReachable(world, hadSubsThisMaze))
+        if (!MazeChecks.EnsureExitIsReachable(world, useTypes))
             return false;
         MazeChecks.RemoveUnreachableAreas(world);
 
@@ -284,7 +284,7 @@ public static class MazePipeline
         MazeChecks.RemoveUnreachableAreas(world);
         MazeChecks.FillCustomUnwalkable(world);
 
-        if (!MazeChecks.EnsureExitIsReachable(world, hadSubsThisMaze))
+        if (!MazeChecks.EnsureExitIsReachable(world, useTypes))
             return false;
 
         if (!MazeChecks.RequiredLandmarksExist(world, required, minRequired))
@@ -296,11 +296,11 @@ public static class MazePipeline
 
         int walls = 0;
         for (int x = 0; x < s.MazeX; x++)
-            for (int z = 0; z < s.MazeY; z++)
-                if (s.Map[x, z] == 1)
+            for (int y = 0; y < s.MazeY; y++)
+                if (s.Map[x, y] == MazeSubmazes.Wall)
                     walls++;
 
-        // Counts only cells equal to 1. Example: on 40x40, 1000 walls gives 0.375 and passes,
+        // Counts only Wall cells. Example: on 40x40, 1000 walls gives 0.375 and passes,
         // while 1100 gives 0.3125 and fails.
         float openSpacePercentage = 1f - (float)walls / (s.MazeY * s.MazeX);
         // Written as a negation so that a NaN from a zero-sized map also fails.
@@ -317,7 +317,7 @@ public static class MazePipeline
             if (g == null) continue;
             // Each generator must reach 80% of its desired count. Example: a desired count of 10
             // needs at least 8.
-            if ((float)MazeWaypoints.Generate(g, context).Count < MazeWaypoints.Desired(g, s.MazeX, s.MazeY) * 0.8f)
+            if (MazeWaypoints.Generate(g, context).Count < MazeWaypoints.Desired(g, s.MazeX, s.MazeY) * 0.8f)
                 return false;
         }
 
@@ -433,7 +433,6 @@ public static class MazePipeline
         return m;
     }
 
-    // writer.
     internal static void Save(Stream s, string stamp, IEnumerable<Config> cs)
     {
         using var w = new BinaryWriter(s, Encoding.UTF8, true);
@@ -443,7 +442,7 @@ public static class MazePipeline
         foreach (var c in cs) Write(w, c);
     }
 
-    // reader. Empty unless the version and the stamp still match.
+    // Empty unless the version and the stamp still match.
     internal static Dictionary<int, Config> Parse(Stream s, string stamp)
     {
         var m = new Dictionary<int, Config>();
@@ -535,8 +534,8 @@ public static class MazePipeline
         c.Subs = ReadArr(r, () => new Submaze { RadiusMin = r.ReadInt32(), RadiusMax = r.ReadInt32(), SpawnTries = r.ReadInt32(), Chance = r.ReadSingle(), CanPlaceSafezones = r.ReadBoolean() });
         c.Required = ReadStructs(r); c.Puzzles = ReadStructs(r); c.Landmarks = ReadStructs(r);
         c.Sets = ReadArr(r, () => new ObjectiveSet { MinMapSize = r.ReadInt32(), Objectives = ReadArr(r, r.ReadString) });
-        int lo = r.ReadInt32();
-        for (; lo > 0; lo--) c.LandmarkObjectives[r.ReadString()] = new LandmarkObjective { Min = r.ReadInt32(), Landmarks = ReadStructs(r) };
+        int objectiveCount = r.ReadInt32();
+        for (; objectiveCount > 0; objectiveCount--) c.LandmarkObjectives[r.ReadString()] = new LandmarkObjective { Min = r.ReadInt32(), Landmarks = ReadStructs(r) };
         c.Tile = r.ReadInt32(); c.MaxWaypointsDistance = r.ReadSingle();
         c.Waypoints = ReadArr(r, () => new MazeWaypoints.Generator
         {

@@ -91,7 +91,7 @@ internal class MazeSimTest
         // Runs after the game so the comparison uses the game's finished map and points.
         MazeSim.Result mine = MazeSim.DataFromDimensions(__state);
 
-        int diff = 0, fx = -1, fy = -1;
+        int diff = 0, firstX = -1, firstY = -1;
         // A size mismatch skips the per-cell loop, so diff stays 0 and first stays (-1,-1).
         var sizeOk = mine.Map.GetLength(0) == __result.SizeX
                      && mine.Map.GetLength(1) == __result.SizeY;
@@ -108,19 +108,19 @@ internal class MazeSimTest
                         // is recorded.
                         if (diff++ == 0)
                         {
-                            fx = x; fy = y;
+                            firstX = x; firstY = y;
                         }
                     }
                 }
             }
         }
 
-        Vector2Int gs = __instance.StartPoint, ge = __instance.EndPoint;
+        Vector2Int gameStart = __instance.StartPoint, gameEnd = __instance.EndPoint;
         var posOk =
-            gs.x == mine.Start.Item1
-            && gs.y == mine.Start.Item2
-            && ge.x == mine.End.Item1
-            && ge.y == mine.End.Item2
+            gameStart.x == mine.Start.Item1
+            && gameStart.y == mine.Start.Item2
+            && gameEnd.x == mine.End.Item1
+            && gameEnd.y == mine.End.Item2
             && __instance.StartPointEulerY == mine.StartEuler
             && __instance.EndPointEulerY == mine.EndEuler;
 
@@ -132,9 +132,9 @@ internal class MazeSimTest
             $"🧪MazeSim {(ok ? "MATCH" : "MISMATCH")} type={__state.MazeType} seed={__state.Seed}/{__state.SecondSeed} size={__result.SizeX}x{__result.SizeY}"
             + (ok
                    ? ""
-                   : $" sizeOk={sizeOk} cellDiff={diff} first=({fx},{fy})" +
-                     $" start game={gs.x},{gs.y}/{__instance.StartPointEulerY} sim={mine.Start.Item1},{mine.Start.Item2}/{mine.StartEuler}" +
-                     $" end game={ge.x},{ge.y}/{__instance.EndPointEulerY} sim={mine.End.Item1},{mine.End.Item2}/{mine.EndEuler}")
+                   : $" sizeOk={sizeOk} cellDiff={diff} first=({firstX},{firstY})" +
+                     $" start game={gameStart.x},{gameStart.y}/{__instance.StartPointEulerY} sim={mine.Start.Item1},{mine.Start.Item2}/{mine.StartEuler}" +
+                     $" end game={gameEnd.x},{gameEnd.y}/{__instance.EndPointEulerY} sim={mine.End.Item1},{mine.End.Item2}/{mine.EndEuler}")
         );
     }
 }

@@ -132,9 +132,9 @@ public static class MazeSubmazes
     {
         radius = 0;
         var sub = s.Subs[i];
-        int dimMax = (int)Math.Ceiling(Math.Max(s.MazeX, s.MazeY) * 0.25f);
-        if (sub.RadiusMax <= dimMax) dimMax = sub.RadiusMax;
-        for (int r = sub.RadiusMin; r <= dimMax; r++)
+        int maxRadius = (int)Math.Ceiling(Math.Max(s.MazeX, s.MazeY) * 0.25f);
+        if (sub.RadiusMax <= maxRadius) maxRadius = sub.RadiusMax;
+        for (int r = sub.RadiusMin; r <= maxRadius; r++)
         {
             int check = r + 2;
             for (int px = x - check; px <= x + check; px++)
@@ -164,11 +164,11 @@ public static class MazeSubmazes
         if (Math.Abs(x - s.End.X) < 3 && Math.Abs(y - s.End.Y) < 3) return 0;
         Array.Clear(buf, 0, buf.Length);
         buf[s.Types[x, y]]++;
-        (int, int)[] dirs = {
+        (int, int)[] neighbours = {
             (x+1,y),(x+1,y+1),(x+1,y-1),(x-1,y),(x-1,y+1),(x-1,y-1),(x,y+1),(x,y-1) };
-        foreach (var (dx, dy) in dirs)
-            if (InMaze(s, dx, dy) && Tile(s, dx, dy) != Wall)
-                buf[s.Types[dx, dy]]++;
+        foreach (var (nx, ny) in neighbours)
+            if (InMaze(s, nx, ny) && Tile(s, nx, ny) != Wall)
+                buf[s.Types[nx, ny]]++;
         int max = 0, type = 0;
         for (int i = 0; i < s.Subs.Length; i++)
             if (buf[i] >= max) { max = buf[i]; type = i; }
@@ -245,13 +245,13 @@ public static class MazeSubmazes
                               + (Tile(s, x, y - 1) != Wall ? 1 : 0);
                 if (neighOpen <= 2) continue;
                 int m = GetMostCommonType(s, x, y, buf);
-                foreach (var (dx, dy, dirY) in new[]
+                foreach (var (nx, ny, dirY) in new[]
                     { (x + 1, y, false), (x - 1, y, false), (x, y + 1, true), (x, y - 1, true) })
                 {
-                    if (s.Types[dx, dy] != m
-                        && !IsStraightPiece(s, dx, dy, dirY, false)
-                        && Tile(s, dx, dy) == Walkable)
-                        s.Map[dx, dy] = Wall;
+                    if (s.Types[nx, ny] != m
+                        && !IsStraightPiece(s, nx, ny, dirY, false)
+                        && Tile(s, nx, ny) == Walkable)
+                        s.Map[nx, ny] = Wall;
                 }
             }
 
