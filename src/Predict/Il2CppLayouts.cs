@@ -24,7 +24,7 @@ internal sealed class Il2CppLayouts : ScenePreload.LayoutSource
     /// <summary>
     /// t must be a boxed nint made by Box; any other object throws on the cast.
     /// </summary>
-    static nint K(object t) => (nint)t;
+    static nint Unbox(object t) => (nint)t;
     /// <summary>
     /// A null native pointer maps to null, so "not found" reaches callers as null.
     /// </summary>
@@ -39,15 +39,15 @@ internal sealed class Il2CppLayouts : ScenePreload.LayoutSource
 
     protected override string FullName(object t)
     {
-        string ns = IL2CPP.il2cpp_class_get_namespace_(K(t));
-        string n = IL2CPP.il2cpp_class_get_name_(K(t));
+        string ns = IL2CPP.il2cpp_class_get_namespace_(Unbox(t));
+        string n = IL2CPP.il2cpp_class_get_name_(Unbox(t));
         // Classes in the global namespace yield the bare name.
         return string.IsNullOrEmpty(ns) ? n : ns + "." + n;
     }
 
     protected override object? ArrayElement(object t)
     {
-        nint p = K(t);
+        nint p = Unbox(t);
         // Only single-dimension arrays are handled here; other ranks fall through to the List
         // check.
         if (IL2CPP.il2cpp_class_get_rank(p) == 1) // SZArray
@@ -57,22 +57,22 @@ internal sealed class Il2CppLayouts : ScenePreload.LayoutSource
             return null;
         foreach (nint f in Fields(p))
             if (IL2CPP.il2cpp_field_get_name_(f) == "_items")
-                return Box(IL2CPP.il2cpp_class_get_element_class(K(TypeClass(IL2CPP.il2cpp_field_get_type(f)))));
+                return Box(IL2CPP.il2cpp_class_get_element_class(Unbox(TypeClass(IL2CPP.il2cpp_field_get_type(f)))));
         return null;
     }
 
     protected override object? EnumUnderlying(object t)
     {
-        nint p = K(t);
+        nint p = Unbox(t);
         if (!IL2CPP.il2cpp_class_is_enum(p)) return null;
         return TypeClass(IL2CPP.il2cpp_class_enum_basetype(p));
     }
 
     protected override bool IsUnityObject(object t)
-        => K(t) == unityObject || IL2CPP.il2cpp_class_is_subclass_of(K(t), unityObject, false);
+        => Unbox(t) == unityObject || IL2CPP.il2cpp_class_is_subclass_of(Unbox(t), unityObject, false);
     protected override bool IsSerializableClass(object t)
     {
-        int flags = IL2CPP.il2cpp_class_get_flags(K(t));
+        int flags = IL2CPP.il2cpp_class_get_flags(Unbox(t));
         // Only concrete classes flagged serializable and outside System.* qualify.
         return (flags & TypeSerializable) != 0
                && (flags & (TypeInterface | TypeAbstract)) == 0
@@ -81,16 +81,16 @@ internal sealed class Il2CppLayouts : ScenePreload.LayoutSource
 
     protected override IEnumerable<FieldInfo> SerializedFields(object t)
     {
-        foreach (nint f in Fields(K(t)))
+        foreach (nint f in Fields(Unbox(t)))
         {
-            int attr = IL2CPP.il2cpp_field_get_flags(f);
+            int flags = IL2CPP.il2cpp_field_get_flags(f);
             // Static, readonly, const and NonSerialized fields are skipped.
-            if ((attr & (FieldStatic | FieldInitOnly | FieldLiteral | FieldNotSerialized)) != 0) continue;
+            if ((flags & (FieldStatic | FieldInitOnly | FieldLiteral | FieldNotSerialized)) != 0) continue;
             // Fields that are not public and have neither attribute are not serialized by Unity,
             // so they are left out.
-            bool hasAttr = (attr & FieldAccessMask) == FieldPublic
+            bool serialized = (flags & FieldAccessMask) == FieldPublic
                 || HasAttribute(f, serializeField) || HasAttribute(f, serializeReference);
-            if (!hasAttr) continue;
+            if (!serialized) continue;
 
             yield return new(IL2CPP.il2cpp_field_get_name_(f), TypeClass(IL2CPP.il2cpp_field_get_type(f))!,
                 HasAttribute(f, serializeReference));

@@ -32,7 +32,7 @@ internal class MazeCapture
             if (contract == null || mgr == null) return;
 
             // When the sub-generation settings are null, their four values are captured as zeros.
-            MazeDataGenerator.SubGenerationSettings? s = mg.subGenerationSettings;
+            MazeDataGenerator.SubGenerationSettings? sub = mg.subGenerationSettings;
 
             // A null source collection leaves its field null. Null elements stay as null entries,
             // so indices line up with the game's arrays.
@@ -47,10 +47,10 @@ internal class MazeCapture
                 MinDistEdge = mg.minDistanceFromEdgeToStartEndPiece,
                 CanChangeDist = mg.canChangeLandmarkDistance,
                 RequireAtLeastOneLandmark = mg.requireAtLeastOneLandmark,
-                SubChance = s?.chance ?? 0f,
-                SubRMin = s?.radiusMin ?? 0,
-                SubRMax = s?.radiusMax ?? 0,
-                SubPct = s?.radiusMaxMapPercent ?? 0f,
+                SubChance = sub?.chance ?? 0f,
+                SubRMin = sub?.radiusMin ?? 0,
+                SubRMax = sub?.radiusMax ?? 0,
+                SubPct = sub?.radiusMaxMapPercent ?? 0f,
                 Subs = mg.possibleSubmazes?.Select(x => x == null ? null
                     : new MazePipeline.Submaze
                     {

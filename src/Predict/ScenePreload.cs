@@ -89,14 +89,14 @@ public static class ScenePreload
                     any = true;
                 }
             }
-            else if (name.StartsWith("baseline.pool.") && int.TryParse(name.Split('.')[2], out var maze))
+            else if (name.StartsWith("baseline.pool.") && int.TryParse(name.Split('.')[2], out var mazeType))
             {
                 var lines = new List<string>();
                 using (var reader = new StreamReader(stream)) while (reader.ReadLine() is { } line) lines.Add(line);
                 // A pool that does not parse is skipped; the using still disposes the stream.
                 if (ContractPredictor.Parse(lines.ToArray(), Stamp) is not { } pool) continue;
-                Results.GetOrAdd(maze, _ => new Result()).Pool = pool;
-                ContractPredictor.StoreIfMissing(maze, pool);
+                Results.GetOrAdd(mazeType, _ => new Result()).Pool = pool;
+                ContractPredictor.StoreIfMissing(mazeType, pool);
             }
         // Only maze configs count as a baseline hit; pools alone still lead Start to read the
         // scenes.
@@ -400,8 +400,7 @@ public static class ScenePreload
         public AssetTypeValueField Deref(AssetsFileInstance f, AssetTypeValueField pptr, out AssetsFileInstance where)
         {
             where = null;
-            (AssetsFileInstance file, AssetFileInfo info) to;
-            if (Resolve(f, pptr) is { } r) to = r; else return null;
+            if (Resolve(f, pptr) is not { } to) return null;
             where = to.file;
             return Read(to.file, to.info);
         }
@@ -495,11 +494,11 @@ public static class ScenePreload
     private static List<string> SceneNames(Reader rd)
     {
         var f = rd.File("globalgamemanagers");
-        var bm = f.file.GetAssetsOfType(AssetClassID.BuildSettings).First();
+        var buildSettings = f.file.GetAssetsOfType(AssetClassID.BuildSettings).First();
         // Only m_Scenes is read, as the first field of BuildSettings. Its index i is what ReadAll
         // turns into the file name "level{i}".
-        var bd = Array("m_Scenes", Prim("data", "string", AssetValueType.String, true)).MakeValue(f.file.Reader, bm.GetAbsoluteByteOffset(f.file));
-        return bd.Children.Select(c => c.AsString).ToList();
+        var scenes = Array("m_Scenes", Prim("data", "string", AssetValueType.String, true)).MakeValue(f.file.Reader, buildSettings.GetAbsoluteByteOffset(f.file));
+        return scenes.Children.Select(c => c.AsString).ToList();
     }
 
     private static List<(int type, string scene)> MazeScenes(Reader rd)
@@ -524,21 +523,21 @@ public static class ScenePreload
     /// Scene key -> the name of the bundled file that holds the scene.
     private static Dictionary<string, string> BundleScenes(Reader rd, string aaDir)
     {
-        var o = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var scenes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var catalog = Path.Combine(aaDir, "catalog.json");
         // Without a catalog the result is empty and no bundle is registered.
-        if (!File.Exists(catalog)) return o;
+        if (!File.Exists(catalog)) return scenes;
         var hashes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var name in rd.AddBundles(aaDir))
         {
             var file = rd.File(name);
-            foreach (var mb in file.file.GetAssetsOfType(AssetClassID.AssetBundle))
-                foreach (var p in AssetBundle.MakeValue(file.file.Reader, mb.GetAbsoluteByteOffset(file.file))["m_SceneHashes"].Children)
+            foreach (var bundleInfo in file.file.GetAssetsOfType(AssetClassID.AssetBundle))
+                foreach (var p in AssetBundle.MakeValue(file.file.Reader, bundleInfo.GetAbsoluteByteOffset(file.file))["m_SceneHashes"].Children)
                     hashes[p["first"].AsString] = p["second"].AsString;
         }
         foreach (var (key, location) in CatalogScenes(catalog))
-            if (hashes.TryGetValue(location, out var name)) o[key] = name;
-        return o;
+            if (hashes.TryGetValue(location, out var name)) scenes[key] = name;
+        return scenes;
     }
 
     /// Keys and scene locations from an Addressables catalog.json.
@@ -549,10 +548,10 @@ public static class ScenePreload
         var prefixes = root.TryGetProperty("m_InternalIdPrefixes", out var pfx) ? pfx.EnumerateArray().Select(x => x.GetString()).ToArray() : [];
         string Location(string id)
         {
-            var s = id.IndexOf('#');
+            var hash = id.IndexOf('#');
             // An id such as "2#Scenes/A.unity" becomes prefixes[2] + "Scenes/A.unity". An id
             // without a numeric prefix, or with a '#' at position 0, is kept as it is.
-            return s > 0 && int.TryParse(id[..s], out var p) && p < prefixes.Length ? prefixes[p] + id[(s + 1)..] : id;
+            return hash > 0 && int.TryParse(id[..hash], out var prefix) && prefix < prefixes.Length ? prefixes[prefix] + id[(hash + 1)..] : id;
         }
         var locations = root.GetProperty("m_InternalIds").EnumerateArray().Select(x => Location(x.GetString())).ToArray();
         byte[] Base64(string n) => Convert.FromBase64String(root.GetProperty(n).GetString());
@@ -570,10 +569,9 @@ public static class ScenePreload
         {
             int offset = BitConverter.ToInt32(bucketData, pos), entries = BitConverter.ToInt32(bucketData, pos + 4);
             pos += 8;
-            string key;
             // A key starts with one type byte, then an int32 byte length, then the text at offset
             // + 5. Type 0 is ASCII and type 1 is UTF-16.
-            key = keyData[offset] switch
+            string key = keyData[offset] switch
             {
                 0 => Encoding.ASCII.GetString(keyData, offset + 5, BitConverter.ToInt32(keyData, offset + 1)),
                 1 => Encoding.Unicode.GetString(keyData, offset + 5, BitConverter.ToInt32(keyData, offset + 1)),
@@ -601,9 +599,9 @@ public static class ScenePreload
 
     internal static Result ReadScene(Reader rd, AssetsFileInstance f, int mazeType)
     {
-        var mgm = rd.Scripts(f, "MazeGenerator").FirstOrDefault();
-        if (mgm == null) return null;
-        var t = rd.Read(f, mgm);
+        var mgInfo = rd.Scripts(f, "MazeGenerator").FirstOrDefault();
+        if (mgInfo == null) return null;
+        var mg = rd.Read(f, mgInfo);
 
         #region structures
         // Each distinct prefab (file, path id) gets 1, 2, 3… in the order first seen, and 0 means
@@ -628,22 +626,22 @@ public static class ScenePreload
         #region objectives
         // CanChangeDist is set to true here and is not read from the asset.
         var c = new MazePipeline.Config() { MazeType = mazeType,
-            SubmazeTries = t["submazeTries"].AsInt, StructureAttempts = t["structureAttempts"].AsInt,
-            EdgeDist = t["landmarkDistanceFromEdge"].AsInt, MinRequired = t["minRequiredLandmarksSpawned"].AsInt,
-            MinDistStartEnd = t["minDistanceFromStartToEndPiece"].AsInt, MinDistEdge = t["minDistanceFromEdgeToStartEndPiece"].AsInt,
+            SubmazeTries = mg["submazeTries"].AsInt, StructureAttempts = mg["structureAttempts"].AsInt,
+            EdgeDist = mg["landmarkDistanceFromEdge"].AsInt, MinRequired = mg["minRequiredLandmarksSpawned"].AsInt,
+            MinDistStartEnd = mg["minDistanceFromStartToEndPiece"].AsInt, MinDistEdge = mg["minDistanceFromEdgeToStartEndPiece"].AsInt,
             CanChangeDist = true,
-            RequireAtLeastOneLandmark = t["requireAtLeastOneLandmark"].AsBool,
-            SubChance = t["subGenerationSettings"]["chance"].AsFloat,
-            SubRMin = t["subGenerationSettings"]["radiusMin"].AsInt,
-            SubRMax = t["subGenerationSettings"]["radiusMax"].AsInt,
-            SubPct = t["subGenerationSettings"]["radiusMaxMapPercent"].AsFloat,
-            Subs = t["possibleSubmazes"].Children.Select(x => new MazePipeline.Submaze { RadiusMin = x["submazeRadiusMin"].AsInt, RadiusMax = x["submazeRadiusMax"].AsInt,
+            RequireAtLeastOneLandmark = mg["requireAtLeastOneLandmark"].AsBool,
+            SubChance = mg["subGenerationSettings"]["chance"].AsFloat,
+            SubRMin = mg["subGenerationSettings"]["radiusMin"].AsInt,
+            SubRMax = mg["subGenerationSettings"]["radiusMax"].AsInt,
+            SubPct = mg["subGenerationSettings"]["radiusMaxMapPercent"].AsFloat,
+            Subs = mg["possibleSubmazes"].Children.Select(x => new MazePipeline.Submaze { RadiusMin = x["submazeRadiusMin"].AsInt, RadiusMax = x["submazeRadiusMax"].AsInt,
                 SpawnTries = x["spawnTries"].AsInt, Chance = x["chanceToSpawn"].AsFloat, CanPlaceSafezones = x["canPlaceSafezones"].AsBool }).ToArray(),
-            SafeCells = t["safezoneCells"].AsInt, SafeMinSpawned = t["minSafezonesSpawned"].AsInt, SafeMinTried = t["minSafezonesTriedToSpawn"].AsInt,
-            SafeDistStart = t["safezoneMinDistanceToStart"].AsInt, SafeDistLandmark = t["safezoneMinDistanceToLandmark"].AsInt, SafeDistOthers = t["safezoneMinDistanceToOthers"].AsInt,
-            GridSize = t["SafezoneGrid"]["Size"].AsInt, GridSpacing = t["SafezoneGrid"]["Spacing"].AsInt, MoveSafezonesForward = t["moveSafezonesForward"].AsBool,
-            Required = Structs(f, t["requiredLandmarks"]), Puzzles = Structs(f, t["puzzleStructures"]), Landmarks = Structs(f, t["landmarkStructures"]),
-            Tile = t["tileSize"].AsInt };
+            SafeCells = mg["safezoneCells"].AsInt, SafeMinSpawned = mg["minSafezonesSpawned"].AsInt, SafeMinTried = mg["minSafezonesTriedToSpawn"].AsInt,
+            SafeDistStart = mg["safezoneMinDistanceToStart"].AsInt, SafeDistLandmark = mg["safezoneMinDistanceToLandmark"].AsInt, SafeDistOthers = mg["safezoneMinDistanceToOthers"].AsInt,
+            GridSize = mg["SafezoneGrid"]["Size"].AsInt, GridSpacing = mg["SafezoneGrid"]["Spacing"].AsInt, MoveSafezonesForward = mg["moveSafezonesForward"].AsBool,
+            Required = Structs(f, mg["requiredLandmarks"]), Puzzles = Structs(f, mg["puzzleStructures"]), Landmarks = Structs(f, mg["landmarkStructures"]),
+            Tile = mg["tileSize"].AsInt };
 
         // The objective sets, and for each objective the landmarks it needs in this maze type (the first one seen wins).
         var om = rd.Scripts(f, "RndObjectiveManager").Select(i => rd.Read(f, i)).FirstOrDefault();
@@ -673,8 +671,7 @@ public static class ScenePreload
         // Every active AIWaypointsGenerator in the MazeGenerator's hierarchy.
         var generators = new List<AssetTypeValueField>();
         // The search starts at the MazeGenerator's own GameObject.
-        var wf = rd.Resolve(f, t["m_GameObject"]);
-        if (wf is var (rf, ri)) rd.ActiveHierarchy(rf, ri, (gf, gi) => { if (rd.Script(gf, gi).cls == "AIWaypointsGenerator") generators.Add(rd.Read(gf, gi)); });
+        if (rd.Resolve(f, mg["m_GameObject"]) is var (rf, ri)) rd.ActiveHierarchy(rf, ri, (gf, gi) => { if (rd.Script(gf, gi).cls == "AIWaypointsGenerator") generators.Add(rd.Read(gf, gi)); });
         // Generators whose layout is unknown (Read gave null) are dropped.
         c.Waypoints = generators.Where(x => x != null).Select(x => new MazeWaypoints.Generator { CheckRange = x["waypointDistanceCheckRange"].AsInt, PlaceMinDistSafezone = x["wapointPlacementMinDistanceFromSafezone"].AsInt,
             ValidTile = x["validTileType"].AsInt, SizeMin = x["waypointsMapSizeMin"].AsInt, SizeMax = x["waypointsMapSizeMax"].AsInt, CountMin = x["waypointsCountForMinSize"].AsInt, CountMax = x["waypointsCountForMaxSize"].AsInt,
@@ -714,9 +711,9 @@ public static class ScenePreload
         // With no list given, the candidates are this file plus every file it references, by file
         // name only. The scene's own instance is reused rather than opened again, and files that
         // cannot be opened are skipped.
-        foreach (var g in (fileNames ?? new[] { f.name }.Concat(f.file.Metadata.Externals.Select(e => Path.GetFileName(e.PathName)))).Select(n => n == f.name ? f : rd.File(n)).Where(x => x != null))
-            foreach (var s in rd.Scripts(g, "RndCustomizationSpawner"))
-                if (rd.Read(g, s) is { } spawner) found.Add((g.name, s.PathId, Pool(rd, f, mgr, g, spawner)));
+        foreach (var candidate in (fileNames ?? new[] { f.name }.Concat(f.file.Metadata.Externals.Select(e => Path.GetFileName(e.PathName)))).Select(n => n == f.name ? f : rd.File(n)).Where(x => x != null))
+            foreach (var s in rd.Scripts(candidate, "RndCustomizationSpawner"))
+                if (rd.Read(candidate, s) is { } spawner) found.Add((candidate.name, s.PathId, Pool(rd, f, mgr, candidate, spawner)));
         return found;
     }
 
@@ -730,13 +727,13 @@ public static class ScenePreload
             int id = -1;
             // the item id of the prefab's CustomizationPickup
             if (rd.Resolve(from, wp["Value"]) is var (pf, pi))
-                foreach (var (cf0, comp) in rd.Components(pf, pi))
-                    if (rd.Script(cf0, comp).cls == "CustomizationPickup" && rd.Read(cf0, comp) is { } pu) { id = pu["itemID"].AsInt; break; }
+                foreach (var (cf, comp) in rd.Components(pf, pi))
+                    if (rd.Script(cf, comp).cls == "CustomizationPickup" && rd.Read(cf, comp) is { } pu) { id = pu["itemID"].AsInt; break; }
             return new(id, wp["weight"].AsFloat);
         }
         ContractPredictor.Entry[] Entries(AssetsFileInstance from, AssetTypeValueField arr) =>
             arr.IsDummy ? [] : arr.Children.Select(c => Entry(from, c)).ToArray();
-        ContractPredictor.Entry[] List(string field)
+        ContractPredictor.Entry[] GlobalEntries(string field)
         {
             // The global lists live in a separate asset whose "value" array holds the entries; a
             // missing reference gives an empty list.
@@ -745,7 +742,7 @@ public static class ScenePreload
         }
         // Global entries come before the spawner's own, for both the normal and the hardcore list.
         // Seasonal prefabs are resolved in the manager's file.
-        return new(mgr["chanceForItem"].Children.Select(c => c.AsFloat).ToArray(), [.. List("globalPrefabs"), .. Entries(sf, spawner["possiblePrefabs"])], [.. List("globalPrefabsHardcore"), .. Entries(sf, spawner["possiblePrefabsHardcore"])],
+        return new(mgr["chanceForItem"].Children.Select(c => c.AsFloat).ToArray(), [.. GlobalEntries("globalPrefabs"), .. Entries(sf, spawner["possiblePrefabs"])], [.. GlobalEntries("globalPrefabsHardcore"), .. Entries(sf, spawner["possiblePrefabsHardcore"])],
                mgr["seasonalItems"].Children.Select(c => new ContractPredictor.Seasonal(c["seasonalEventType"].AsInt, c["chance"].AsFloat, Entries(mf, c["prefabs"]))).ToArray());
     }
 
@@ -773,8 +770,8 @@ public static class ScenePreload
             if (!wanted(type)) continue;
             // Scenes are matched on file name without extension, ignoring case. A scene at build
             // index 4 is read from "level4".
-            var flat = names.FindIndex(s => string.Equals(Path.GetFileNameWithoutExtension(s), scene, StringComparison.OrdinalIgnoreCase));
-            var file = flat >= 0 ? $"level{flat}" : null;
+            var buildIndex = names.FindIndex(s => string.Equals(Path.GetFileNameWithoutExtension(s), scene, StringComparison.OrdinalIgnoreCase));
+            var file = buildIndex >= 0 ? $"level{buildIndex}" : null;
             if (file == null)
             {
                 // The bundle map is built at most once, and only when some wanted scene is missing
