@@ -30,7 +30,7 @@ public static class MazeStructures
         /// <summary>
         /// Whether the structure may be placed on a tile of the given submaze type.
         /// </summary>
-        public bool SupportsSubmaze(int type) => (SubmazeMask & (1 << (type & 31))) == 1 << (type & 31);
+        public bool SupportsSubmaze(int type) => (SubmazeMask & (1 << type)) != 0;
 
         /// <summary>
         /// Generate tiles for purpose of the Sim.
@@ -44,10 +44,10 @@ public static class MazeStructures
 
             // Border is row-major with width DimX. An empty or out-of-range index yields
             // LandmarkBorder.
-            var x = i + (j * DimX);
+            var index = i + (j * DimX);
 
-            return x < 0 || x >= Border.Length
-                       ? LandmarkBorder : Border[x];
+            return index < 0 || index >= Border.Length
+                       ? LandmarkBorder : Border[index];
         }
     };
 
@@ -77,19 +77,19 @@ public static class MazeStructures
         bool addRandom, bool checkSize
     )
     {
-        //Wrapper to sim something the case of a failed generation.
-        for (var ii = 0; ii <= 2; ii++)
+        // Up to three tries; the first that places anything wins.
+        for (var attempt = 0; attempt <= 2; attempt++)
         {
-            var t = new List<Placed>();
+            var placedThisTry = new List<Placed>();
 
-            var n = Insert(s, cfg, spawned, arr, count, rnd, t, addRandom, checkSize);
+            var n = Insert(s, cfg, spawned, arr, count, rnd, placedThisTry, addRandom, checkSize);
 
             if (n <= 0)
             {
                 continue;
             }
 
-            outList.AddRange(t);
+            outList.AddRange(placedThisTry);
 
             return n;
         }
@@ -111,7 +111,7 @@ public static class MazeStructures
         // Structures larger than 40% of the inner span are dropped when checkSize is set, for
         // example (50-2*5)*0.4 = 16.
         var limit = (int)((Math.Min(s.MazeX, s.MazeY)
-                           + (cfg.EdgeDist * -2)) * 0.4f);
+                           - 2 * cfg.EdgeDist) * 0.4f);
 
         for (var i = 0; i < arr.Length; i++)
         {
@@ -274,9 +274,9 @@ public static class MazeStructures
                     break;
                 }
 
-                // restore any outside region bouding
-                for (int xx = x - 10,xme = st.DimX + 10 + x; xx <= xme; xx++)
-                for (int yy = y - 10,ymf = y + 10 + st.DimY; yy <= ymf; yy++)
+                // Restores the map within 10 tiles around the structure.
+                for (int xx = x - 10, xEnd = st.DimX + 10 + x; xx <= xEnd; xx++)
+                for (int yy = y - 10, yEnd = y + 10 + st.DimY; yy <= yEnd; yy++)
                 {
                     if (xx >= 0 && yy >= 0 && xx < s.MazeX && yy < s.MazeY)
                     {
@@ -407,27 +407,27 @@ public static class MazeStructures
                 ConnectNeighbour(s, rx, ry, st, nx, ny, depth - 1);
             }
 
-            var vv = s.Map[nx, ny];
-            if (vv != Walkable && vv != LandmarkBorder)
+            var tile = s.Map[nx, ny];
+            if (tile != Walkable && tile != LandmarkBorder)
             {
                 continue;
             }
 
             // Tries the horizontal neighbour first, then the vertical one; the first tile carved
             // ends this call.
-            if (CheckPos(s, rx, ry, st, px, py, nx, py))
+            if (TryCarve(s, rx, ry, st, px, py, nx, py))
             {
                 return;
             }
 
-            if (CheckPos(s, rx, ry, st, px, py, px, py + (ny - py)))
+            if (TryCarve(s, rx, ry, st, px, py, px, ny))
             {
                 return;
             }
         }
     }
 
-    private static bool CheckPos(MazeSubmazes.State s, int rx, int ry, Structure st, int ox, int oy, int x, int y)
+    private static bool TryCarve(MazeSubmazes.State s, int rx, int ry, Structure st, int ox, int oy, int x, int y)
     {
         if (x == ox && y == oy)
         {

@@ -25,7 +25,7 @@ internal class MazeStructuresTest
     internal static MazeStructures.Structure? ToStructure(Il2Cpp.MazeStructure m)
     {
         if (m == null) return null;
-        var s = new MazeStructures.Structure
+        return new MazeStructures.Structure
         {
             DimX = m.Dimensions.x, DimY = m.Dimensions.y,
             SubmazeMask = (int)m.supportedSubmazes,
@@ -38,7 +38,6 @@ internal class MazeStructuresTest
             Objectives = m.supportedObjectives?
                 .Where(o => o != null).Select(o => o.name).ToArray() ?? System.Array.Empty<string>(),
         };
-        return s;
     }
 
     /// <summary>

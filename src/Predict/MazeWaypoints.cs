@@ -78,28 +78,27 @@ namespace TellMeCosmetics.Predict
             int globalDist = (int)(c.GlobalDist / c.Tile);
             int desired = Desired(g, c.S.MazeX, c.S.MazeY);
 
-            int minWalls = (int)Math.Ceiling(desired * 0.6f);
+            int minWaypoints = (int)Math.Ceiling(desired * 0.6f);
             // Integer division happens before the float conversion. Example: 20*24/7 = 68, not
             // 68.57.
-            float amplitude = c.S.MazeY * c.S.MazeX / desired;
-            // min(globalDist, floor(sqrt(amplitude))) + 1. The loop decrements first, so the first
+            float cellsPerWaypoint = c.S.MazeY * c.S.MazeX / desired;
+            // min(globalDist, floor(sqrt(cellsPerWaypoint))) + 1. The loop decrements first, so the first
             // pass uses the minimum itself. Example: sqrt(68) gives 8 and globalDist 12 gives 9,
             // so the first pass runs at spacing 8.
-            int initialSpacing =
-                ((globalDist <= (int)MathF.Sqrt(amplitude) ? globalDist : (int)MathF.Sqrt(amplitude))) + 1;
+            int spacing = Math.Min(globalDist, (int)MathF.Sqrt(cellsPerWaypoint)) + 1;
 
             // Each pass shrinks the spacing by one until 60% of desired exist or the spacing
             // reaches 1. Earlier waypoints stay and block later ones. A start value of 1 runs no
             // pass.
-            while (minWalls > wps.Count && 1 < initialSpacing)
+            while (minWaypoints > wps.Count && 1 < spacing)
             {
-                initialSpacing--;
-                for (int x = 0; x < c.S.MazeX; x += initialSpacing)
-                for (int y = 0; y < c.S.MazeY; y += initialSpacing)
-                    CheckSquare(g, c, x, y, wps, initialSpacing);
+                spacing--;
+                for (int x = 0; x < c.S.MazeX; x += spacing)
+                for (int y = 0; y < c.S.MazeY; y += spacing)
+                    CheckSquare(g, c, x, y, wps, spacing);
             }
 
-            AddExtraWaypoints(g, c, wps, 3, initialSpacing);
+            AddExtraWaypoints(g, c, wps, 3, spacing);
 
             // final cull
             float minCount = Desired(g, c.S.MazeX, c.S.MazeY) * 0.8f;
@@ -162,10 +161,10 @@ namespace TellMeCosmetics.Predict
             for (int j = y - sz; j <= y + sz; j++)
             {
                 if (!InMaze(c, i, j)) continue;
-                float ddx = x - i, ddy = y - j;
+                float dx = x - i, dy = y - j;
                 // A circular test in cell units with radius sz. Any tile of type 3 inside the
                 // circle rejects the cell.
-                if (ddx * ddx + ddy * ddy <= sz * sz && s.Map[i, j] == 3) // safezone
+                if (dx * dx + dy * dy <= sz * sz && s.Map[i, j] == 3) // safezone
                     return false;
             }
 
@@ -194,13 +193,13 @@ namespace TellMeCosmetics.Predict
             for (int i = 0; i < startCount; i++)
             {
                 GetFurthestWaypoints(wps[i], wps, furthest, connections);
-                foreach (var t in furthest.ToArray())
+                foreach (var far in furthest.ToArray())
                 {
                     // The probe is the X/Z midpoint between this waypoint and a far one; Y is
                     // ignored.
-                    float dz = (t.Z - wps[i].Z) * 0.5f + wps[i].Z;
-                    float dx = (t.X - wps[i].X) * 0.5f + wps[i].X;
-                    var cell = WorldToGrid(c, dx, dz);
+                    float midZ = (far.Z - wps[i].Z) * 0.5f + wps[i].Z;
+                    float midX = (far.X - wps[i].X) * 0.5f + wps[i].X;
+                    var cell = WorldToGrid(c, midX, midZ);
                     CheckSquare(g, c, cell.X, cell.Y, wps, spacing);
                 }
             }
@@ -249,10 +248,10 @@ namespace TellMeCosmetics.Predict
         private static float GetCheckRange(Generator g, Context c, int x, int y, out float threshold)
         {
             threshold = 0f;
-            int t = c.S.Map[x, y];
-            if (t == 100) return g.FromStart; // start
-            if (t == 3) { threshold = 1.5f; return g.FromSafezone; } // safezone
-            if (t == 2) // puzzle
+            int tile = c.S.Map[x, y];
+            if (tile == StartTile) return g.FromStart; // start
+            if (tile == 3) { threshold = 1.5f; return g.FromSafezone; } // safezone
+            if (tile == Landmark) // puzzle
             {
                 threshold = 0.5f;
                 foreach (var p in c.Puzzles)
@@ -272,21 +271,21 @@ namespace TellMeCosmetics.Predict
             var pb = WorldToGrid(c, b.X, b.Z);
             // The box spans min to max of both endpoints in X and Y, widened by range on every
             // side.
-            int startX = Math.Max(pa.X, pb.X), startY = Math.Min(pa.Y, pb.Y);
-            int endY = Math.Max(pa.Y, pb.Y);
-            int min = pb.X <= pa.X ? pb.X : pa.X; // min by X (game quirk)
-            Vec3[] arr = { a, b };
+            int maxX = Math.Max(pa.X, pb.X), minY = Math.Min(pa.Y, pb.Y);
+            int maxY = Math.Max(pa.Y, pb.Y);
+            int minX = Math.Min(pa.X, pb.X);
+            Vec3[] endpoints = { a, b };
             float threshold = 0f, sum = 0f;
-            for (int x = min - range; x <= startX + range; x++)
-            for (int y = startY - range; y <= endY + range; y++)
+            for (int x = minX - range; x <= maxX + range; x++)
+            for (int y = minY - range; y <= maxY + range; y++)
             {
                 if (!InMaze(c, x, y)) continue;
                 float cr = GetCheckRange(g, c, x, y, out threshold);
                 if (cr <= 0f) continue;
                 var p = GridToWorld(c, x, y);
-                foreach (var q in arr)
+                foreach (var end in endpoints)
                 {
-                    float d = Vec3.Distance(q, p);
+                    float d = Vec3.Distance(end, p);
                     // Each endpoint adds a weight falling linearly from 1 at the cell to 0 at
                     // Tile*cr. Example: Tile 8, cr 2 and d 4 add 0.75.
                     if (d < c.Tile * cr) sum += 1f - d / (c.Tile * cr);

@@ -43,10 +43,10 @@ namespace TellMeCosmetics.Predict
         {
             // A null name or a missing GlobalVariables instance gives NaN instead of throwing; NaN
             // is the "unset" value the sim reads from Context.GlobalDist.
-            var sv = name == null ? null
+            var variable = name == null ? null
                 : Il2CppBehaviorDesigner.Runtime.GlobalVariables.Instance
                     ?.GetVariable(name);
-            return sv != null ? sv.GetValue().Unbox<float>() : float.NaN;
+            return variable != null ? variable.GetValue().Unbox<float>() : float.NaN;
         }
 
         internal static Generator ToGenerator(Il2CppValkoGames.Labyrinthine.Cases.AIWaypointsGenerator g)
@@ -86,8 +86,8 @@ namespace TellMeCosmetics.Predict
                 Puzzles = world.Puzzles,
                 PatrolPoints = (data.existingPatrolPoints ?? new Il2CppReferenceArray<AIPatrolPoint>(0))
                     .Where(p => p != null)
-                    .Select(p => { var q = p.transform.position; return new Vec3(q.x, q.y, q.z); })
-                    .ToArray() ?? new Vec3[0],
+                    .Select(p => { var pos = p.transform.position; return new Vec3(pos.x, pos.y, pos.z); })
+                    .ToArray(),
                 Tile = Il2Cpp.MazeGenerator.TILE_SIZE
             };
 
@@ -96,7 +96,7 @@ namespace TellMeCosmetics.Predict
             var structs = mg.spawnedStructures;
             // Structures are matched by native pointer, because two interop wrappers of one Il2Cpp
             // object are distinct managed objects.
-            var snaps = structs != null
+            var spawnedPointers = structs != null
                 ? new HashSet<nint>(structs.ToArray().Select(m => m.Pointer))
                 : new HashSet<nint>();
             int inSpawned = 0, inOther = 0, scene = 0;
@@ -106,7 +106,7 @@ namespace TellMeCosmetics.Predict
                 // "scene". The true argument makes the search include inactive objects.
                 var owner = p?.GetComponentInParent<Il2Cpp.MazeStructure>(true);
                 if (owner == null) scene++;
-                else if (snaps.Contains(owner.Pointer)) inSpawned++;
+                else if (spawnedPointers.Contains(owner.Pointer)) inSpawned++;
                 else inOther++;
             }
             MelonLogger.Msg($"🧪Patrol points={__state.PatrolPoints.Length} inSpawnedStructures={inSpawned} inOtherStructures={inOther} scene={scene} skipNavMesh={data.skipNavMeshChecks}{(__state.PatrolPoints.Length > 0 ? $" first=({__state.PatrolPoints[0].X:R},{__state.PatrolPoints[0].Y:R},{__state.PatrolPoints[0].Z:R})" : "")}");
