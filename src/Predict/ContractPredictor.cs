@@ -46,19 +46,19 @@ public static class ContractPredictor
         catch (Exception e) { MelonLogger.Warning("Pool cache unreadable: " + e.Message); return null; }
     }
 
-    internal static Pool Parse(string[] l, string stamp)
+    internal static Pool Parse(string[] lines, string stamp)
     {
         // The file must hold a "v <stamp>" header plus chance, normal and hardcore lines. A
         // different stamp discards the cache.
-        if (l.Length < 4 || l[0] != "v " + stamp) return null;
-        l = l[1..];
+        if (lines.Length < 4 || lines[0] != "v " + stamp) return null;
+        lines = lines[1..];
 
-        static float[] Nums(string line) => [.. Split(line).Select(F)];
+        static float[] Nums(string line) => [.. Split(line).Select(ParseFloat)];
 
         // Each seasonal line is "type chance id:w id:w ...".
-        return new(Nums(l[0]), Entries(Split(l[1])), Entries(Split(l[2])),
-                   [.. l.Skip(3).Select(Split).Select(t => new Seasonal(
-                       int.Parse(t[0]), F(t[1]), Entries(t[2..])))]);
+        return new(Nums(lines[0]), Entries(Split(lines[1])), Entries(Split(lines[2])),
+                   [.. lines.Skip(3).Select(Split).Select(t => new Seasonal(
+                       int.Parse(t[0]), ParseFloat(t[1]), Entries(t[2..])))]);
     }
 
     internal static string[] FileLines(Pool pool, string stamp) =>
@@ -70,8 +70,8 @@ public static class ContractPredictor
     /// "R" with the invariant culture makes floats round-trip exactly and parse the same under any
     /// locale.
     /// </summary>
-    private static string S(float v) => v.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
-    private static float F(string v) => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture);
+    private static string FormatFloat(float v) => v.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+    private static float ParseFloat(string v) => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>
     /// A missing prefab or one without CustomizationPickup keeps its weight with Id -1, so it still
@@ -109,11 +109,11 @@ public static class ContractPredictor
     }
 
     internal static string[] Lines(Pool pool) =>
-        [string.Join(" ", pool.Chance.Select(S)), Line(pool.Normal), Line(pool.Hardcore),
-         .. pool.Seasonal.Select(c => $"{c.Type} {S(c.Chance)} {Line(c.Prefabs)}")];
+        [string.Join(" ", pool.Chance.Select(FormatFloat)), Line(pool.Normal), Line(pool.Hardcore),
+         .. pool.Seasonal.Select(c => $"{c.Type} {FormatFloat(c.Chance)} {Line(c.Prefabs)}")];
 
-    private static string Line(Entry[] e) => string.Join(" ", e.Select(x => $"{x.Id}:{S(x.W)}"));
-    private static Entry[] Entries(string[] t) => t.Select(x => x.Split(':')).Select(x => new Entry(int.Parse(x[0]), F(x[1]))).ToArray();
+    private static string Line(Entry[] e) => string.Join(" ", e.Select(x => $"{x.Id}:{FormatFloat(x.W)}"));
+    private static Entry[] Entries(string[] t) => t.Select(x => x.Split(':')).Select(x => new Entry(int.Parse(x[0]), ParseFloat(x[1]))).ToArray();
 
     private static void SaveCache(int mazeType, Pool pool)
     {
@@ -203,10 +203,10 @@ public static class ContractPredictor
         if (pending) return null;
         simulated = sim;
 
-        int ct = (int)contract.ContractType;
+        int contractType = (int)contract.ContractType;
         // Contract type indexes the chance array. Types beyond it get no prediction.
-        if (ct >= pool.Chance.Length) return null;
-        chance = pool.Chance[ct];
+        if (contractType >= pool.Chance.Length) return null;
+        chance = pool.Chance[contractType];
         // One draw from secondSeed decides whether anything is awarded. Written as !(a > b), a NaN
         // chance also awards nothing.
         if (!(chance > new NetRandom(secondSeed).NextDouble())) return null;
@@ -215,18 +215,18 @@ public static class ContractPredictor
         SeasonalEventsTimeHandler.ISeasonalEvent evt = null;
         Il2CppSystem.TimeSpan remaining = default;
         Il2CppSystem.DateTimeOffset ends = default;
-        if (ct != Hardcore && SeasonalEventsTimeHandler.TryGetActiveSeasonalEvent(
+        if (contractType != Hardcore && SeasonalEventsTimeHandler.TryGetActiveSeasonalEvent(
                 ref evt, ref remaining, ref ends) && evt != null)
         {
             // Seasonal items replace the customization entirely (GetRndPrefabFromSpawner).
-            var s = pool.Seasonal.FirstOrDefault(c => c.Prefabs.Length > 0 && c.Type == (int)evt.EventType);
+            var seasonal = pool.Seasonal.FirstOrDefault(c => c.Prefabs.Length > 0 && c.Type == (int)evt.EventType);
             // The seasonal pool is used only when its own draw, on a separately seeded generator,
             // passes its chance.
-            if (s != null && s.Chance > new NetRandom(secondSeed + 4789).NextDouble()) list = s.Prefabs;
+            if (seasonal != null && seasonal.Chance > new NetRandom(secondSeed + 4789).NextDouble()) list = seasonal.Prefabs;
         }
         // Reached with no active event, no matching non-empty seasonal pool, or a failed seasonal
         // draw.
-        list ??= ct == Hardcore ? pool.Hardcore : pool.Normal;
+        list ??= contractType == Hardcore ? pool.Hardcore : pool.Normal;
 
         var excluded = contract.m_ExcludedCustomizationItemIDs;
         // Ids of -1 and excluded ids are rejected. A null exclusion list excludes nothing.

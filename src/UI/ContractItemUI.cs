@@ -96,8 +96,8 @@ public static class ContractItemUI
             // found wins, and the caller is used when there are none.
             if (u.IsCustom)
                 anchor = u;
-            var opt = u.transform.Find(Name);
-            unknown |= opt != null && opt.gameObject.activeSelf && opt.Find("Alt").GetComponent<TextMeshProUGUI>().text == "?";
+            var card = u.transform.Find(Name);
+            unknown |= card != null && card.gameObject.activeSelf && card.Find("Alt").GetComponent<TextMeshProUGUI>().text == "?";
         }
 
         if (note == null)
@@ -112,31 +112,31 @@ public static class ContractItemUI
 
     private static Transform CreateNote(ContractUI anchor)
     {
-        Transform ref_ = anchor.infoText.transform;
+        Transform infoText = anchor.infoText.transform;
         var right = anchor.transform.right;
         // Flips the horizontal axis so it points the same way as the info text's forward. This
         // makes the note face the same way as the text rather than away from it.
-        if (Vector3.Dot(right, ref_.forward) < 0f)
+        if (Vector3.Dot(right, infoText.forward) < 0f)
             right = -right;
-        var down = Vector3.ProjectOnPlane(Vector3.up, right).normalized;
-        var across = Vector3.Cross(down, right);
+        var up = Vector3.ProjectOnPlane(Vector3.up, right).normalized;
+        var across = Vector3.Cross(up, right);
 
         var renderer = anchor.GetComponent<Renderer>();
         // Without a renderer on the anchor, a unit box at the info text stands in, so the offsets
         // below scale to 1.
-        var bounds = renderer != null ? renderer.bounds : new Bounds(ref_.position, Vector3.one);
+        var bounds = renderer != null ? renderer.bounds : new Bounds(infoText.position, Vector3.one);
         var span = Extent(bounds.size, across);
-        var top = bounds.center - down * (Extent(bounds.size, down) / 2f);
+        var bottom = bounds.center - up * (Extent(bounds.size, up) / 2f);
 
         var go = new GameObject(NoteName);
         go.transform.SetParent(anchor.transform.parent, false);
         go.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
         var rt = go.GetComponent<RectTransform>();
         rt.sizeDelta = new Vector2(400f, 110f);
-        go.transform.rotation = Quaternion.LookRotation(right, down);
+        go.transform.rotation = Quaternion.LookRotation(right, up);
         // Offsets are fractions of the anchor's width along "across". For example, a span of 2
-        // puts the note 1.9 below the top edge and makes it 3 units wide.
-        go.transform.position = top + across * (span * -0.06f) - down * (span * 0.95f) - right * (span * 0.01f);
+        // puts the note 1.9 below the bottom edge and makes it 3 units wide.
+        go.transform.position = bottom + across * (span * -0.06f) - up * (span * 0.95f) - right * (span * 0.01f);
         var s = span * 1.5f / rt.sizeDelta.x;
         var scale = go.transform.parent.lossyScale;
         // Dividing by the parent's lossy scale makes the world width exactly span × 1.5, whatever
@@ -166,7 +166,7 @@ public static class ContractItemUI
         // sits 0.05 behind the canvas so the text and spinner stay in front.
         Quad(go, "Paper", Vector2.zero, new Vector2(PaperW, PaperH), 0.05f, Lit());
 
-        var alt = Text(ui, Child(go, "Alt", new Vector2(0f, LabelHeight / 2f), new Vector2(Width, 100f)), 80f);
+        var alt = Text(ui, Child(go, "Alt", new Vector2(0f, LabelHeight / 2f), new Vector2(Width, IconHeight)), 80f);
         alt.fontStyle = FontStyles.Bold;
         alt.color = new Color(0.85f, 0.85f, 0.8f);
         var spinner = Child(go, "Spinner", new Vector2(0f, LabelHeight / 2f), new Vector2(Width, IconHeight) * 0.45f);
@@ -390,39 +390,39 @@ public static class ContractItemUI
 
     private static void Place(ContractUI ui, Transform root)
     {
-        var photo = ui.infoText.transform;
-        var right = photo.right;
-        var up = photo.up;
-        var facing = photo.forward;
+        var infoText = ui.infoText.transform;
+        var right = infoText.right;
+        var up = infoText.up;
+        var facing = infoText.forward;
 
         var filters = ui.photoMeshFilters;
         // The first photo mesh gives the size and the bottom edge to place the card under. Without
         // one, the info text's width is used instead.
-        var icon = filters != null && filters.Length > 0 ? filters[0]?.GetComponent<Renderer>() : null;
+        var photoRenderer = filters != null && filters.Length > 0 ? filters[0]?.GetComponent<Renderer>() : null;
         Vector3 centre;
         float span;
         Renderer seal;
-        if (icon != null)
+        if (photoRenderer != null)
         {
-            var bounds = icon.bounds;
+            var bounds = photoRenderer.bounds;
             span = Extent(bounds.size, right);
             centre = bounds.center - up * (Extent(bounds.size, up) / 2f);
         }
         else
         {
-            span = ui.infoText.rectTransform.rect.width * photo.lossyScale.x;
-            centre = photo.position - up * span;
+            span = ui.infoText.rectTransform.rect.width * infoText.lossyScale.x;
+            centre = infoText.position - up * span;
         }
 
-        // The card's 100 units are scaled to 55% of that span.
-        var scale = span * 0.55f / 100f;
-        var item = (Width + LabelHeight) * scale;
+        // The card's Width is scaled to 55% of that span.
+        var scale = span * 0.55f / Width;
+        var cardHeight = (Width + LabelHeight) * scale;
         // The card hangs its own half-height plus 1% of the span below the photo's lower edge.
-        var position = centre - up * (item / 2f + span * 0.01f);
-        seal = Seal(ui, photo.position, facing);
+        var position = centre - up * (cardHeight / 2f + span * 0.01f);
+        seal = Seal(ui, infoText.position, facing);
         if (seal == null)
         {
-            root.rotation = photo.rotation;
+            root.rotation = infoText.rotation;
             root.position = position - facing * span * 0.002f;
         }
         else
@@ -430,24 +430,24 @@ public static class ContractItemUI
             var body = seal.transform;
             var home = SealHome(body).position + (seal.bounds.center - body.position);
 
-            var camera = ui.transform.right;
-            if (Vector3.Dot(camera, facing) < 0f)
-                camera = -camera;
-            var around = Vector3.ProjectOnPlane(up, camera).normalized;
+            var cardForward = ui.transform.right;
+            if (Vector3.Dot(cardForward, facing) < 0f)
+                cardForward = -cardForward;
+            var cardUp = Vector3.ProjectOnPlane(up, cardForward).normalized;
 
-            root.rotation = Quaternion.LookRotation(camera, around);
-            // Any part of the card above the stamp's home position along "around" is moved down so
+            root.rotation = Quaternion.LookRotation(cardForward, cardUp);
+            // Any part of the card above the stamp's home position along "cardUp" is moved down so
             // the card does not cover the stamp.
-            var overlap = Vector3.Dot(position - home, around) - item / 2f;
+            var overlap = Vector3.Dot(position - home, cardUp) - cardHeight / 2f;
             if (overlap > 0f)
-                position -= around * overlap;
+                position -= cardUp * overlap;
             // Places the card plane 6% of the span in front of the stamp's home depth.
-            root.position = position - camera * (Vector3.Dot(position - home, camera) + span * 0.06f);
+            root.position = position - cardForward * (Vector3.Dot(position - home, cardForward) + span * 0.06f);
 
-            var trough = Extent(seal.bounds.size, camera) / 2f;
+            var halfDepth = Extent(seal.bounds.size, cardForward) / 2f;
             // The stamp is pushed in front of the card by half its thickness plus a small margin,
             // so it is never hidden behind the card.
-            body.position += home - camera * (Vector3.Dot(home - root.position, camera) + trough + span * 0.002f) - seal.bounds.center;
+            body.position += home - cardForward * (Vector3.Dot(home - root.position, cardForward) + halfDepth + span * 0.002f) - seal.bounds.center;
         }
         var parent = root.parent.lossyScale;
         root.localScale = new Vector3(scale / parent.x, scale / parent.y, scale / parent.z);
@@ -469,9 +469,9 @@ public static class ContractItemUI
                 var grain = (Mathf.PerlinNoise(x * 0.05f, y * 0.35f) - 0.5f) * 0.06f
                           + (Mathf.PerlinNoise(x * 0.2f, y * 0.2f) - 0.5f) * 0.04f;
                 var noise = ((float)rnd.NextDouble() - 0.5f) * 0.03f;
-                var from = Mathf.Min(Mathf.Min(x, w - 1 - x), Mathf.Min(y, h - 1 - y));
+                var edgeDistance = Mathf.Min(Mathf.Min(x, w - 1 - x), Mathf.Min(y, h - 1 - y));
                 // Darkens a 7-pixel frame around the edge, up to 12% at the very edge.
-                var border = from < 7 ? (7 - from) / 7f * 0.12f : 0f;
+                var border = edgeDistance < 7 ? (7 - edgeDistance) / 7f * 0.12f : 0f;
                 var shade = 1f + grain + noise - border;
                 texture.SetPixel(x, y, new Color(0.94f * shade, 0.91f * shade, 0.82f * shade, 1f));
             }
