@@ -11,7 +11,7 @@ internal static class GameRandomTest
     {
         // Counts every mismatch across all seeds and both generators; only the first one is
         // logged.
-        int firstDiff = 0;
+        int mismatches = 0;
 
         // Zero, negatives and both int extremes exercise how each generator handles a seed's sign.
         int[] seeds =
@@ -33,8 +33,8 @@ internal static class GameRandomTest
         {
             foreach (int seed in seeds)
             {
-                TestNetRandomSequence(seed, ref firstDiff);
-                TestUnityRandomSequence(seed, ref firstDiff);
+                TestNetRandomSequence(seed, ref mismatches);
+                TestUnityRandomSequence(seed, ref mismatches);
             }
         }
         finally
@@ -42,10 +42,10 @@ internal static class GameRandomTest
             UnityEngine.Random.state = saved;
         }
 
-        MelonLogger.Msg("🧪GameRandom " + (firstDiff == 0 ? "MATCH" : $"MISMATCH diffs={firstDiff}"));
+        MelonLogger.Msg("🧪GameRandom " + (mismatches == 0 ? "MATCH" : $"MISMATCH diffs={mismatches}"));
     }
 
-    static void TestNetRandomSequence(int seed, ref int firstDiff)
+    static void TestNetRandomSequence(int seed, ref int mismatches)
     {
         Il2CppSystem.Random game = new(seed);
         NetRandom model = new(seed);
@@ -63,14 +63,14 @@ internal static class GameRandomTest
                 _ => game.Next(int.MinValue + i, int.MaxValue - i) == model.Next(int.MinValue + i, int.MaxValue - i),
             };
             // The post-increment compares before counting, so only the first mismatch logs.
-            if (!ok && firstDiff++ == 0)
+            if (!ok && mismatches++ == 0)
             {
                 MelonLogger.Msg($"🧪GameRandom NetRandom first diff seed={seed} call={i}");
             }
         }
     }
 
-    static void TestUnityRandomSequence(int seed, ref int firstDiff)
+    static void TestUnityRandomSequence(int seed, ref int mismatches)
     {
         UnityEngine.Random.InitState(seed);
         UnityRandom model = new(seed);
@@ -79,7 +79,7 @@ internal static class GameRandomTest
         {
             // Both sides are evaluated on every pass, so the two sequences stay in step even after
             // a mismatch.
-            if (UnityEngine.Random.value != model.Value && firstDiff++ == 0)
+            if (UnityEngine.Random.value != model.Value && mismatches++ == 0)
             {
                 MelonLogger.Msg($"🧪GameRandom UnityRandom first diff seed={seed} call={i}");
             }

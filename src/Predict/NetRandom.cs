@@ -16,26 +16,26 @@ public sealed class NetRandom
     public NetRandom(int seed)
     {
         // int.MinValue has no positive Abs, so it maps to int.MaxValue instead of throwing.
-        int num1 = 161803398 - (seed == int.MinValue ? int.MaxValue : Math.Abs(seed));
-        int num2 = 1;
-        this._seedArray[55] = num1;
+        int stored = MSEED - (seed == int.MinValue ? int.MaxValue : Math.Abs(seed));
+        int toStore = 1;
+        this._seedArray[55] = stored;
         for (int index = 1; index < 55; ++index)
         {
             // Stepping by 21 modulo 55 fills indices 1..54 in scattered order.
-            int num3 = 21 * index % 55;
-            this._seedArray[num3] = num2;
-            num2 = num1 - num2;
-            if (num2 < 0)
-                num2 += int.MaxValue;
-            num1 = this._seedArray[num3];
+            int slot = 21 * index % 55;
+            this._seedArray[slot] = toStore;
+            toStore = stored - toStore;
+            if (toStore < 0)
+                toStore += MBIG;
+            stored = this._seedArray[slot];
         }
-        for (int index1 = 1; index1 < 5; ++index1)
+        for (int pass = 1; pass < 5; ++pass)
         {
-            for (int index2 = 1; index2 < 56; ++index2)
+            for (int i = 1; i < 56; ++i)
             {
-                this._seedArray[index2] -= this._seedArray[1 + (index2 + 30) % 55];
-                if (this._seedArray[index2] < 0)
-                    this._seedArray[index2] += int.MaxValue;
+                this._seedArray[i] -= this._seedArray[1 + (i + 30) % 55];
+                if (this._seedArray[i] < 0)
+                    this._seedArray[i] += MBIG;
             }
         }
         this._inext = 0;
@@ -61,17 +61,17 @@ public sealed class NetRandom
             this._inextp = 1;
         int v = this._seedArray[this._inext] - this._seedArray[this._inextp];
         // Keeps samples below int.MaxValue so Sample stays in [0, 1).
-        if (v == int.MaxValue)
+        if (v == MBIG)
             --v;
         if (v < 0)
-            v += int.MaxValue;
+            v += MBIG;
         this._seedArray[this._inext] = v;
         return v;
     }
 
     private double Sample()
     {
-        return (double)this.InternalSample() * (1.0 / 2147483647.0);
+        return this.InternalSample() * (1.0 / MBIG);
     }
 
     public int Next() => this.InternalSample();
@@ -88,14 +88,14 @@ public sealed class NetRandom
     {
         if (minValue > maxValue)
             throw new ArgumentOutOfRangeException(nameof(minValue));
-        long num = maxValue - (long)minValue;
-        if (num <= int.MaxValue)
+        long range = maxValue - (long)minValue;
+        if (range <= int.MaxValue)
         {
-            return (int)(this.Sample() * num) + minValue;
+            return (int)(this.Sample() * range) + minValue;
         }
-        int num1 = this.InternalSample();
+        int sample = this.InternalSample();
         if (this.InternalSample() % 2 == 0)
-            num1 = -num1;
-        return (int)((long)((num1 + (double)int.MaxValue - 1.0) / (4.294967294E+09 - 1.0) * num) + minValue);
+            sample = -sample;
+        return (int)((long)((sample + (double)int.MaxValue - 1.0) / (4.294967294E+09 - 1.0) * range) + minValue);
     }
 }

@@ -24,43 +24,43 @@ namespace TellMeCosmetics.Predict
         }
 
         private static IEnumerator Bench(MazePipeline.Config cfg,
-            MazePipeline.ContractInput t)
+            MazePipeline.ContractInput template)
         {
             // A fixed seed makes every bench replay the same seed sequence, so timings are
             // comparable across sessions.
             var rnd = new Random(12345);
-            var ms = new List<double>();
+            var times = new List<double>();
             int failed = 0, unbuilt = 0;
             for (int i = 0; i < Runs; i++)
             {
-                var ci = new MazePipeline.ContractInput
+                var input = new MazePipeline.ContractInput
                 {
                     Seed = rnd.Next(), SecondSeed = rnd.Next(),
-                    MazeType = t.MazeType, MapX = t.MapX, MapY = t.MapY,
-                    MapSize = t.MapSize,
-                    LandmarkCount = t.LandmarkCount, PuzzleCount = t.PuzzleCount
+                    MazeType = template.MazeType, MapX = template.MapX, MapY = template.MapY,
+                    MapSize = template.MapSize,
+                    LandmarkCount = template.LandmarkCount, PuzzleCount = template.PuzzleCount
                 };
                 var sw = Stopwatch.StartNew();
-                MazePipeline.Outcome o;
-                try { o = MazePipeline.Simulate(cfg, ci); }
+                MazePipeline.Outcome outcome;
+                try { outcome = MazePipeline.Simulate(cfg, input); }
                 catch (Exception e)
                 {
-                    MelonLogger.Warning($"⏱️Perf type={t.MazeType} seed={ci.Seed}/{ci.SecondSeed} threw: {e.Message}");
+                    MelonLogger.Warning($"⏱️Perf type={template.MazeType} seed={input.Seed}/{input.SecondSeed} threw: {e.Message}");
                     // One exception ends the bench with no summary, and the type stays in benched,
                     // so it never reruns.
                     yield break;
                 }
-                ms.Add(sw.Elapsed.TotalMilliseconds);
+                times.Add(sw.Elapsed.TotalMilliseconds);
                 // A null outcome counts as unbuilt and is left out of the failed-attempts average.
                 // If every run is unbuilt, the double division prints NaN or infinity.
-                if (o == null) unbuilt++; else failed += o.FailedAttempts;
+                if (outcome == null) unbuilt++; else failed += outcome.FailedAttempts;
                 yield return null; // one generation per frame
             }
             // Sorted so fixed indices give percentiles: with 100 runs, p50 is index 50, p95 is
             // index 95 and max is index 99.
-            ms.Sort();
+            times.Sort();
             MelonLogger.Msg(
-                $"⏱️Perf type={t.MazeType} map={t.MapX}x{t.MapY} runs={Runs} avg={ms.Average():F2}ms p50={ms[Runs/2]:F2}ms p95={ms[(int)(Runs*0.95)]:F2}ms max={ms[Runs-1]:F2}ms failedAttempts avg={(double)failed/(Runs-unbuilt):F2} unbuilt={unbuilt}");
+                $"⏱️Perf type={template.MazeType} map={template.MapX}x{template.MapY} runs={Runs} avg={times.Average():F2}ms p50={times[Runs/2]:F2}ms p95={times[(int)(Runs*0.95)]:F2}ms max={times[Runs-1]:F2}ms failedAttempts avg={(double)failed/(Runs-unbuilt):F2} unbuilt={unbuilt}");
         }
     }
 }
